@@ -1,0 +1,14 @@
+/*
+ * Module-level attribute through which the C# compiler records which version of its ref safety
+ * rules the code follows.
+ */
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed class RefSafetyRulesAttribute : Attribute
+    {
+        public readonly int Version;
+
+        public RefSafetyRulesAttribute(int a) => Version = a;
+    }
+}
