@@ -121,7 +121,7 @@ namespace SkyfallIsles
         /// </summary>
         private Builder.KitMats KitFor(IslandSpec s)
         {
-            if (_kits.Count <= 1 || s.kind == IslandKind.Beach) return _kits.Count > 0 ? _kits[0] : null;
+            if (_kits.Count <= 1 || s.kind == IslandKind.Shore) return _kits.Count > 0 ? _kits[0] : null;
             return _kits[Mathf.Clamp(ZoneOf(s), 0, _kits.Count - 1)];
         }
 
@@ -137,7 +137,7 @@ namespace SkyfallIsles
             // more than 25 m above the spawn point S take the tier of the closest route station
             // instead. Closeness weights height difference by 2 and horizontal distance by 0.5: a
             // station 10 m higher and 20 m away scores 10 * 2 + 20 * 0.5 = 30.
-            if (tier == 0 && s.kind != IslandKind.Beach && (s.kind == IslandKind.Debris || s.kind == IslandKind.Ledge
+            if (tier == 0 && s.kind != IslandKind.Shore && (s.kind == IslandKind.Debris || s.kind == IslandKind.Ledge
                                                             || s.kind == IslandKind.Giant || s.top.y > _plan.S.y + 25f) && route.Count > 0)
             {
                 float best = float.MaxValue;
@@ -528,7 +528,7 @@ namespace SkyfallIsles
         {
             // Beaches copy the scene's beach terrain and go this way only when SceneInfo has beach
             // heights; without them a beach island takes the normal island path.
-            if (s.kind == IslandKind.Beach && _info.beachH != null) { BuildBeach(s); return; }
+            if (s.kind == IslandKind.Shore && _info.beachH != null) { BuildBeach(s); return; }
             // The root sits at the island top with its tilt and yaw, and the same rotation is
             // handed to MeshGen.Island.
             var root = NewGO($"SKI_{s.kind}_{s.id}", _root, s.top, Quaternion.Euler(s.tiltX, s.yaw, s.tiltZ));
@@ -638,7 +638,7 @@ namespace SkyfallIsles
             float reach = _info.beachR + 10f + 16f;
             // Islands whose centre lies within the beach radius plus 26 m plus their own Reach of
             // the spawn centre count as reaching over the beach and are handed to MeshGen.Beach.
-            var bnds = _plan.islands.Where(o => o.kind != IslandKind.Beach
+            var bnds = _plan.islands.Where(o => o.kind != IslandKind.Shore
                 && new Vector2(o.top.x - _info.spawnCenter.x, o.top.z - _info.spawnCenter.z).magnitude < reach + o.Reach).ToList();
             // The unraised mesh becomes both the collider and the height grid that BeachHeight
             // samples, so prop checks use the surface players stand on; only the drawn copy is
@@ -2466,7 +2466,7 @@ namespace SkyfallIsles
             // Beaches, ledges, crumbling islands, perches and islands under 2.2 m radius get
             // nothing. A separate stream seeded from shapeSeed keeps an island's underside the
             // same regardless of what else draws from _rng.
-            if (s.kind == IslandKind.Beach || s.kind == IslandKind.Ledge || s.kind == IslandKind.Crumble || s.kind == IslandKind.Perch || s.radius < 2.2f) return;
+            if (s.kind == IslandKind.Shore || s.kind == IslandKind.Ledge || s.kind == IslandKind.Crumble || s.kind == IslandKind.Perch || s.radius < 2.2f) return;
             var rng = new Rng(s.shapeSeed ^ 0x2C1B);
             bool ownCol = false;
             // Giants pass no collider, so one is added from the parent's mesh for the raycasts and
@@ -2627,7 +2627,7 @@ namespace SkyfallIsles
             // MoveLo..MoveHi span overlaps c.y ± r.
             foreach (var o in _plan.islands)
             {
-                if (o == self || o.kind == IslandKind.Beach) continue;
+                if (o == self || o.kind == IslandKind.Shore) continue;
                 if (new Vector2(c.x - o.top.x, c.z - o.top.z).magnitude > o.Reach + r) continue;
                 if (c.y + r < o.MoveLo || c.y - r > o.MoveHi) continue;
                 return true;
@@ -2647,7 +2647,7 @@ namespace SkyfallIsles
             // On non-beach islands the beach height is sampled on a 3 by 3 grid over the shrunk
             // footprint; the prop hits when the sand is more than 0.6 m above its bottom at any
             // sample.
-            if (own.kind != IslandKind.Beach && _info.beachH != null)
+            if (own.kind != IslandKind.Shore && _info.beachH != null)
                 for (int i = 0; i < 9; i++)
                 {
                     float dx = (i % 3 - 1) * b.extents.x, dz = (i / 3 - 1) * b.extents.z;
@@ -2657,7 +2657,7 @@ namespace SkyfallIsles
             {
                 // Skips the own island, beaches, islands hosted by this one and this island's
                 // host.
-                if (o == own || o.kind == IslandKind.Beach || o.host == own.id || own.host == o.id) continue;
+                if (o == own || o.kind == IslandKind.Shore || o.host == own.id || own.host == o.id) continue;
                 // dx and dz measure from the other island's centre to the footprint rectangle,
                 // zero inside it; the prop hits when that distance is within the other island's
                 // Reach and the heights overlap its MoveLo..MoveHi span.
@@ -2698,7 +2698,7 @@ namespace SkyfallIsles
             foreach (var o in _plan.islands)
             {
                 // The own island, islands it hosts and beaches are ignored.
-                if (o == self || o.host == self.id || o.kind == IslandKind.Beach) continue;
+                if (o == self || o.host == self.id || o.kind == IslandKind.Shore) continue;
                 if (new Vector2(ground.x - o.top.x, ground.z - o.top.z).magnitude > o.Reach + r) continue;
                 // An island counts when its MoveLo..MoveHi span overlaps ground.y to ground.y +
                 // height.
@@ -2848,7 +2848,7 @@ namespace SkyfallIsles
             area.Expand(new Vector3(420f, 0f, 420f));
             var rng = new Rng(_plan.seed ^ 0x3C10D);
             // Non-beach islands lower than 6 m above the deck; clouds near them are skipped.
-            var low = _plan.islands.Where(x => x.kind != IslandKind.Beach && x.top.y < deck + 6f).ToList();
+            var low = _plan.islands.Where(x => x.kind != IslandKind.Shore && x.top.y < deck + 6f).ToList();
 
             var go = new GameObject("SKI_Clouds") { layer = 0 };
             go.transform.SetParent(_root, false);

@@ -94,7 +94,7 @@ namespace SkyfallIsles
                 var r = new Rect(w - 430, 20, 410, 120);
                 GUI.Box(r, "", _warn);
                 GUI.Label(new Rect(r.x + 12, r.y + 8, r.width - 24, 50), "浮空群岛 Skyfall Isles 有新版本 " + Updater.Latest
-                          + "（当前 " + NetSync.Version + "）", _warnText);
+                          + "（当前 " + NetSync.ThisVersion + "）", _warnText);
                 GUI.Label(new Rect(r.x + 12, r.y + 40, r.width - 24, 26), "可在雷霆商店或 QQ 群 100000000 下载", _warnText);
                 if (GUI.Button(new Rect(r.x + 12, r.y + 70, 180, 40), "打开下载页")) Updater.OpenPage();
                 if (GUI.Button(new Rect(r.x + 218, r.y + 70, 180, 40), "知道了")) Updater.Dismiss();

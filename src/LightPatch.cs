@@ -137,9 +137,9 @@ namespace SkyfallIsles
                 long Key(int gx, int gz) { unchecked { return ((long)gx << 32) ^ (uint)gz; } }
                 foreach (var isl in plan.islands)
                 {
-                    // Goal islands are left out of the grid, so they neither trigger nor dim any
+                    // The shore island is left out of the grid, so it neither triggers nor dims any
                     // voxel.
-                    if (isl.kind == IslandKind.Goal) continue;
+                    if (isl.kind == IslandKind.Shore) continue;
                     // Cells cover radius × 1.3 plus 4 m around the island top. For top.x = 50 and
                     // radius 10, R = 17 spans x 33 to 67, which is cells 1 and 2; only columns
                     // whose own cell lists an island are considered below.

@@ -29,8 +29,11 @@ namespace SkyfallIsles
         public List<GameObject> protoTrees = new List<GameObject>();
         public List<GameObject> protoRocks = new List<GameObject>();
         public List<GameObject> protoBushes = new List<GameObject>();
+        public List<BiomeKit> kits = new List<BiomeKit>();           // shore kit first, at most 4
         public GameObject protoMushroom, protoSpider;
+        public bool mushroomIsPrefab;
         public CollisionModifier mushroomTemplate;
+        public List<Renderer> campHidden = new List<Renderer>();
         public Bounds segmentBounds;
         public float[] beachH;
         public int beachN;
@@ -38,5 +41,19 @@ namespace SkyfallIsles
         public Vector3 beachOrigin;
         public float edgeMinX = -1e6f;
         public float edgeMaxX = 1e6f;
+    }
+
+    // ---------------------------------------------------------------
+    // One terrain kit: the props and tints of a height tier.
+    // ---------------------------------------------------------------
+    public class BiomeKit
+    {
+        public string name;
+        public List<GameObject> trees = new List<GameObject>();
+        public List<GameObject> rocks = new List<GameObject>();
+        public List<GameObject> bushes = new List<GameObject>();
+        public Color topTint = Color.white, rockTint = Color.white, rootTint = Color.white;
+        public bool roots = true;
+        public Material rockMat;                                   // null = tint the base rock
     }
 }

@@ -10,4 +10,5 @@ public enum Shape
     Slab = 2,
     Shard = 3,
     Beach = 4,
+    Arch = 5,
 }

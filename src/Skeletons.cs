@@ -76,7 +76,7 @@ public class SkeletonArcher : Mob
                 animState = 4;
                 // After 12 s the host moves to Rise and broadcasts act 5, so every client plays
                 // the Spawn clip.
-                if (_t > DownTime) { _st = St.Rise; _t = 0; MobManager.SendAct(id, 5, transform.position); }
+                if (_t > DownTime) { _st = St.Rise; _t = 0; MobManager.SendAct(id, 5, transform.position, Vector3.zero); }
                 return;
             case St.Rise:
                 animState = 5;

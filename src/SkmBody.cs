@@ -101,7 +101,7 @@ namespace SkyfallIsles
         /// clip with the same loop mode and no restart only updates speed, so calling this every
         /// frame does not rewind.
         /// </summary>
-        public void Play(string anim, bool loop, float speed = 1f, bool restart = false)
+        public void Play(string anim, bool loop = false, float speed = 1f, bool restart = false)
         {
             if (data == null || data.anims.Count == 0) return;
             SkmAnim a = data.Find(anim);

@@ -261,7 +261,7 @@ public class World : MonoBehaviour
             {
                 var md = kv.Value?.Metadata;
                 // Skips entries without metadata and this plugin itself.
-                if (md == null || md.GUID == Plugin.Guid) continue;
+                if (md == null || md.GUID == Plugin.GUID) continue;
                 string s = (md.Name + " " + md.GUID).ToLowerInvariant();
                 if (keys.Any(k => s.Contains(k)) || md.GUID.ToLowerInvariant() == "pll")
                     hits.Add($"{md.Name} {md.Version}");
@@ -281,12 +281,12 @@ public class World : MonoBehaviour
             return;
         }
         string conflict = FindConflicts();
+        ConflictText = "";
         if (conflict.Length > 0)
         {
             ConflictText = "可能冲突：" + conflict + " 也会改第一关，地图可能会乱，建议二选一。";
             Log.Warn(Cat, ConflictText);
         }
-        ConflictText = "";
         // The World lives on its own GameObject; OnDestroy undoes its global side effects.
         var go = new GameObject("SkyfallIsles_World");
         Instance = go.AddComponent<World>();
@@ -405,7 +405,7 @@ public class World : MonoBehaviour
             if (!Cfg.Enabled.Value)
             {
                 Log.Info(Cat, "配置里关掉了 mod（Enabled=false），本局保持原版");
-                if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) NetSync.PublishHostSettings(enabled: true);
+                if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) NetSync.PublishHostSettings(log: true);
                 yield break;
             }
             gen = Cfg.ToGen();
@@ -447,9 +447,9 @@ public class World : MonoBehaviour
             }
             // Layouts are only guaranteed equal when both sides run the same version, so any
             // mismatch keeps the vanilla level.
-            if (hv != Plugin.Version)
+            if (hv != Plugin.VERSION)
             {
-                Log.Warn(Cat, $"房主版本 {hv} 和我 {Plugin.Version} 不同，为了避免地图不一致，本局保持原版");
+                Log.Warn(Cat, $"房主版本 {hv} 和我 {Plugin.VERSION} 不同，为了避免地图不一致，本局保持原版");
                 yield break;
             }
             _lugIds = NetSync.ReadLugIds();
@@ -523,7 +523,7 @@ public class World : MonoBehaviour
             if (gen.LuggageDensity > 0.01f) Props.CloneLuggage(movers, gen.LuggageDensity, _lugIds, Props.LuggageNeeded(plan));
 
             // ---------------- 给岛岛指定所带的物品，然后把原物挪走 ----------------
-            var assigns = Props.Assign(plan, movers, luggageFrac: Mathf.Min(1f, gen.LuggageDensity), foodDensity: gen.FoodDensity);
+            var assigns = Props.Assign(plan, movers, luggageDensity: Mathf.Min(1f, gen.LuggageDensity), foodDensity: gen.FoodDensity);
             var movedRoot = new HashSet<GameObject>();
             // Relocated roots are passed to HideOriginal so they stay visible. Its predicate
             // measures from an island top to the object's bounds shrunk to 80% and hides an object
@@ -534,11 +534,11 @@ public class World : MonoBehaviour
             //隐藏原版物件：在任一座浮岛（海滩除外）的范围内且高度落在岛的活动段内，
             //或者在岛附近 16m 内、出生时就在岛顶面下方不远处的
             SceneScan.HideOriginal(info, 45f, final.radius, movedRoot,
-                bb => plan.islands.Any(o => o.kind != IslandKind.Root &&
+                bb => plan.islands.Any(o => o.kind != IslandKind.Shore &&
                     new Vector2(Mathf.Max(0f, Mathf.Abs(o.top.x - bb.center.x) - bb.extents.x * 0.8f),
                                 Mathf.Max(0f, Mathf.Abs(o.top.z - bb.center.z) - bb.extents.z * 0.8f)).magnitude < o.Reach &&
                     bb.max.y > o.MoveLo && bb.min.y < o.MoveHi) ||
-                    plan.islands.Any(o => o.kind != IslandKind.Root &&
+                    plan.islands.Any(o => o.kind != IslandKind.Shore &&
                     new Vector2(Mathf.Max(0f, Mathf.Abs(o.top.x - bb.center.x) - bb.extents.x * 0.8f),
                                 Mathf.Max(0f, Mathf.Abs(o.top.z - bb.center.z) - bb.extents.z * 0.8f)).magnitude < o.Reach + 16f &&
                     bb.min.y > o.top.y - 30f && bb.min.y < o.top.y + 1f));
@@ -554,7 +554,7 @@ public class World : MonoBehaviour
             // Each assigned spot is registered with the builder before Build, with radius 2.2 for
             // luggage and 1.4 for other props.
             foreach (var a in assigns) builder.Keep(a.island, new Vector3(a.xz.x, 0, a.xz.z), a.mover.kind == "luggage" ? 2.2f : 1.4f);
-            builder.Build(makeVines: _vinePrefab == null);
+            builder.Build(vinesAsBeams: _vinePrefab == null);
             // 让新建的碰撞体先生效，后面要按地面找锁链端点
             Physics.SyncTransforms();
             //锁链端点挪到地面上；实在找不到地面的一头，给它底下垫一块石台
@@ -566,7 +566,7 @@ public class World : MonoBehaviour
             var featherTiers = plan.islands.Where(x => x.theme == Theme.Feather && x.kind == IslandKind.Main).Select(x => x.tier).ToHashSet();
             // Every island on a tier with a feather main island counts, except beach, throne and
             // debris islands.
-            _featherIslands = plan.islands.Where(x => featherTiers.Contains(x.tier) && x.kind != IslandKind.Root &&
+            _featherIslands = plan.islands.Where(x => featherTiers.Contains(x.tier) && x.kind != IslandKind.Shore &&
                 x.kind != IslandKind.Throne && x.kind != IslandKind.Debris).ToList();
             if (_featherIslands.Count > 0) Log.Info(Cat, $"羽毛段: {_featherIslands.Count} 座岛范围内重力变小");
             Log.Info(Cat, $"建造用时 {sw.ElapsedMilliseconds} ms");
@@ -791,7 +791,7 @@ public class World : MonoBehaviour
             foreach (var s in plan.islands)
             {
                 // Beach and throne islands are allowed to touch restored terrain.
-                if (s.kind == IslandKind.Root || s.id == throne.id) continue;
+                if (s.kind == IslandKind.Shore || s.id == throne.id) continue;
                 var reach = Mathf.Max(s.radius, 2f) + 1f;
                 // Cheap rejection when the island's disc plus 1 m does not overlap the piece's
                 // footprint.
@@ -1190,7 +1190,7 @@ public class World : MonoBehaviour
             if (shoreOnly)
             {
                 var isl = h.collider.GetComponentInParent<SkyIsland>();
-                if (isl == null || isl.spec.kind != IslandKind.Root) continue;
+                if (isl == null || isl.spec.kind != IslandKind.Shore) continue;
             }
             if (float.IsNaN(best) || h.point.y > best) best = h.point.y;
         }
@@ -1284,7 +1284,7 @@ public class World : MonoBehaviour
             // Uses the SkyIsland on the collider's own object and requires that collider to be the
             // island's main one, so only island bodies count, never child decor or the beach.
             var isl = h.collider.GetComponent<SkyIsland>();
-            if (isl == null || isl.col != h.collider || isl.spec.kind == IslandKind.Root) continue;
+            if (isl == null || isl.col != h.collider || isl.spec.kind == IslandKind.Shore) continue;
             if (float.IsNaN(best) || h.point.y > best) best = h.point.y;
         }
         return best;
@@ -2588,7 +2588,7 @@ public class World : MonoBehaviour
         var ch = Character.localCharacter;
         string height = ch != null ? $"{ch.Center.y:F0}m" : "-";
         GustState(NetTime(), out int gust, out bool warning, out bool active, out _);
-        return $"Skyfall Isles {Plugin.Version} | 种子 {plan.seed} | 节点 {_reached}/{plan.route.Count - 1} | 高度 {height} | " +
+        return $"Skyfall Isles {Plugin.VERSION} | 种子 {plan.seed} | 节点 {_reached}/{plan.route.Count - 1} | 高度 {height} | " +
                $"阵风#{gust} {(active ? "进行中" : warning ? "预警" : "-")} | 藤蔓 {_vines.Count}/{plan.vines.Count} | {ClimbMeterText}";
     }
 }

@@ -1,0 +1,26 @@
+/*
+ * The start: loads the plug-in and the first level through Host.Start, runs frames for the given
+ * number of simulated seconds (default 60) and prints what the HUD drew on the last frame.
+ * Usage: dotnet run --project example -- [seconds] [game root folder, default: current folder]
+ */
+using System;
+using System.Globalization;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            float seconds = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 60f;
+            string root = args.Length > 1 ? args[1] : Environment.CurrentDirectory;
+            Host.Start(root);
+            EngineLoop.Run(seconds);
+            Console.WriteLine($"--- HUD, last frame ({Time.time:F1} s) ---");
+            foreach (var item in GUI.Drawn) Console.WriteLine($"[{item.kind}] {item.text}");
+            BepInEx.Logging.Logger.Listeners.Clear();
+            return 0;
+        }
+    }
+}
