@@ -143,20 +143,22 @@ namespace Example
             new GameObject("GamefeelHandler").AddComponent<GamefeelHandler>();
             level.segment0 = Node("Beach", mapGo.transform, Vector3.zero);
             level.segment1 = Node("Jungle", mapGo.transform, new Vector3(0, 0, 400));
-            level.ground = Box("Ground", level.segment0.transform, new Vector3(0, -1, 60), new Vector3(160, 2, 240), TerrainLayer);
-            level.ground.GetComponent<Renderer>().sharedMaterial = mat;
-            Box("Ground", level.segment1.transform, new Vector3(0, 9, 400), new Vector3(160, 20, 200), TerrainLayer);
+            // The beach rises to a cliff that carries the camp, 60 m above the sand.
+            level.ground = Node("Ground", level.segment0.transform, Vector3.zero);
+            Box("Sand", level.ground.transform, new Vector3(0, -1, 60), new Vector3(160, 2, 240), TerrainLayer).GetComponent<Renderer>().sharedMaterial = mat;
+            Box("Cliff", level.ground.transform, new Vector3(0, 30, 155), new Vector3(160, 60, 50), TerrainLayer).GetComponent<Renderer>().sharedMaterial = mat;
+            Box("Ground", level.segment1.transform, new Vector3(0, 69, 400), new Vector3(160, 20, 200), TerrainLayer);
             Box("Ocean", mapGo.transform, new Vector3(0, -3, 100), new Vector3(1200, 0.1f, 1200), 4, false);
             Box("EdgeWall_L", level.segment0.transform, new Vector3(-80, 20, 60), new Vector3(2, 60, 240), MapLayer);
             Box("EdgeWall_R", level.segment0.transform, new Vector3(80, 20, 60), new Vector3(2, 60, 240), MapLayer);
             var wallNext = Box("WallNext", level.segment0.transform, new Vector3(0, 20, 182), new Vector3(160, 60, 2), MapLayer);
 
-            level.campRoot = Node("Campfire_Root", level.segment0.transform, new Vector3(0, 0, 150));
-            var fire = Node("Campfire", level.campRoot.transform, new Vector3(0, 0, 150));
+            level.campRoot = Node("Campfire_Root", level.segment0.transform, new Vector3(0, 60, 150));
+            var fire = Node("Campfire", level.campRoot.transform, new Vector3(0, 60, 150));
             fire.AddComponent<Campfire>();
-            Box("CampStone", fire.transform, new Vector3(0, 0.2f, 150), new Vector3(1.2f, 0.4f, 1.2f), TerrainLayer);
-            var camp1 = Node("Campfire_Root", level.segment1.transform, new Vector3(0, 19, 450));
-            Node("Campfire", camp1.transform, new Vector3(0, 19, 450)).AddComponent<Campfire>();
+            Box("CampStone", fire.transform, new Vector3(0, 60.2f, 150), new Vector3(1.2f, 0.4f, 1.2f), TerrainLayer);
+            var camp1 = Node("Campfire_Root", level.segment1.transform, new Vector3(0, 79, 450));
+            Node("Campfire", camp1.transform, new Vector3(0, 79, 450)).AddComponent<Campfire>();
 
             for (int i = 0; i < 4; i++)
             {
@@ -176,7 +178,7 @@ namespace Example
             string[] decor = { "PalmTree", "Rock_A", "BerryBush", "PalmTree", "Rock_B", "Rock_A" };
             for (int i = 0; i < 12; i++)
             {
-                var p = Prop(decor[i % decor.Length] + "_" + i, level.segment0.transform, new Vector3(-50 + 9 * i, 0, 20 + 11 * i),
+                var p = Prop(decor[i % decor.Length] + "_" + i, level.segment0.transform, new Vector3(-50 + 9 * i, i == 11 ? 60 : 0, 20 + 9 * i),
                              decor[i % decor.Length].StartsWith("Palm") ? new Vector3(0.8f, 7, 0.8f) : new Vector3(2, 1.5f, 2));
                 if (p.name.StartsWith("BerryBush"))
                 {
@@ -189,9 +191,9 @@ namespace Example
             coco.AddComponent<Spawner>().spawnPool = SpawnPool.Coconut;
             var single = Node("SingleSpawner", level.segment0.transform, new Vector3(-30, 0.3f, 100));
             single.AddComponent<SingleItemSpawner>().prefab = level.prefabs["Mushroom"];
-            var props = Node("PropSpawner", level.segment1.transform, new Vector3(0, 19, 420));
+            var props = Node("PropSpawner", level.segment1.transform, new Vector3(0, 79, 420));
             props.AddComponent<PropSpawner>().props = new GameObject[0];
-            Prop("JunglePalmTree", level.segment1.transform, new Vector3(20, 19, 420), new Vector3(0.8f, 9, 0.8f));
+            Prop("JunglePalmTree", level.segment1.transform, new Vector3(20, 79, 420), new Vector3(0.8f, 9, 0.8f));
 
             level.map.segments = new[]
             {
@@ -202,12 +204,12 @@ namespace Example
             // A baked light volume over the whole first level.
             var lightGo = new GameObject("LightVolume");
             level.light = lightGo.AddComponent<LightVolume>();
-            level.light.gridOffset = new Vector3(-128, -16, -64);
+            level.light.gridOffset = new Vector3(-128, -24, -64);
             level.light.raySpacing = 8f;
-            var lm = new CompressableLightMap { gridRes = new Vector3Int(32, 16, 64), hdrDecompressScalar = 1f };
-            lm.rgbMapSlices = new Texture2D[64];
-            lm.alphaChannelSlices = new Texture2D[64];
-            for (int z = 0; z < 64; z++)
+            var lm = new CompressableLightMap { gridRes = new Vector3Int(32, 16, 80), hdrDecompressScalar = 1f };
+            lm.rgbMapSlices = new Texture2D[80];
+            lm.alphaChannelSlices = new Texture2D[80];
+            for (int z = 0; z < 80; z++)
             {
                 var rgb = new Texture2D(32, 16, TextureFormat.BC6H, false);
                 var a = new Texture2D(32, 16, TextureFormat.RGBA32, false);

@@ -201,13 +201,11 @@ namespace UnityEngine
             this.name = name;
             _scene = SceneManager.GetActiveScene();
             components.Add(new Transform { go = this });
+            live.Add(this);
         }
 
-        internal static IEnumerable<GameObject> Live()
-        {
-            foreach (Object o in All.ToArray())
-                if (o is GameObject g && !g.destroyed) yield return g;
-        }
+        internal static readonly List<GameObject> live = new List<GameObject>();
+        internal static GameObject[] Live() => live.ToArray();
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
@@ -651,15 +649,16 @@ namespace UnityEngine
         {
             foreach (var g in GameObject.Live().Where(g => g.transform.parent == null).ToArray()) DestroyNow(g);
             Object.All.Clear();
+            GameObject.live.Clear(); _awake.Clear();
             _routines.Clear(); _destroys.Clear();
             Time.time = 0f; Time.timeAsDouble = 0; Time.fixedTime = 0f; Time.frameCount = 0;
         }
 
+        static readonly List<MonoBehaviour> _awake = new List<MonoBehaviour>();
         static List<MonoBehaviour> Behaviours()
         {
-            var res = new List<MonoBehaviour>();
-            foreach (GameObject g in GameObject.Live())
-                if (g.Runs) foreach (Component c in g.components.ToArray()) if (c is MonoBehaviour mb && !mb.destroyed && mb.awoken) res.Add(mb);
+            var res = new List<MonoBehaviour>(_awake.Count);
+            foreach (MonoBehaviour mb in _awake) if (!mb.destroyed && mb.go.Runs) res.Add(mb);
             return res;
         }
 
@@ -687,7 +686,7 @@ namespace UnityEngine
         }
         static void Wake(MonoBehaviour mb)
         {
-            if (!mb.awoken) { mb.awoken = true; Send(mb, "Awake"); }
+            if (!mb.awoken) { mb.awoken = true; _awake.Add(mb); Send(mb, "Awake"); }
             if (mb.enabled && !mb.destroyed && mb.go.Runs) Send(mb, "OnEnable");
         }
         internal static void Activated(GameObject g)
@@ -768,6 +767,7 @@ namespace UnityEngine
                 foreach (Component c in g.components.ToArray()) Kill(c, runs);
                 g.transform.parentT?.children.Remove(g.transform);
                 g.destroyed = true;
+                GameObject.live.Remove(g);
             }
             else if (o is Transform t) DestroyNow(t.gameObject);
             else if (o is Component c) { Kill(c, c.go != null && c.go.Runs); c.go?.components.Remove(c); }
@@ -781,6 +781,7 @@ namespace UnityEngine
                 StopRoutines(mb);
                 if (runs && mb.enabled) Send(mb, "OnDisable");
                 Send(mb, "OnDestroy");
+                _awake.Remove(mb);
             }
             c.destroyed = true;
         }
