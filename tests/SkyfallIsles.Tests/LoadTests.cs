@@ -22,5 +22,18 @@ namespace SkyfallIsles.Tests
             Assert.NotNull(keep.GetComponent<Updater>());
             Assert.True(r.Has("MapHandler.InitializeMap 已执行"));
         }
+
+        [Fact]
+        public void ConfigEditsShowInTheNextStartHeldToTheirRanges()
+        {
+            var first = Run.Start();
+            string path = Path.Combine(first.Root, "BepInEx", "config", Plugin.GUID + ".cfg");
+            string cfg = File.ReadAllText(path).Replace("FixedSeed = 0", "FixedSeed = 1234").Replace("SizeScale = 1", "SizeScale = 9").Replace("FallRespawn = PreviousIsland", "FallRespawn = Nowhere");
+            File.WriteAllText(path, cfg);
+            var second = Run.Start(root: first.Root);
+            Assert.True(second.Has("当前设置: seed=1234;size=1.6;"));
+            Assert.True(second.Has(";fr=0;"));
+            Assert.Contains("SizeScale = 1.6", File.ReadAllText(path));
+        }
     }
 }
