@@ -142,12 +142,12 @@ namespace Example
             level.map = mapGo.AddComponent<MapHandler>();
             new GameObject("GamefeelHandler").AddComponent<GamefeelHandler>();
             level.segment0 = Node("Beach", mapGo.transform, Vector3.zero);
-            level.segment1 = Node("Jungle", mapGo.transform, new Vector3(0, 0, 400));
+            level.segment1 = Node("Jungle", mapGo.transform, new Vector3(0, 0, 290));
             // The beach rises to a cliff that carries the camp, 60 m above the sand.
             level.ground = Node("Ground", level.segment0.transform, Vector3.zero);
             Box("Sand", level.ground.transform, new Vector3(0, -1, 60), new Vector3(160, 2, 240), TerrainLayer).GetComponent<Renderer>().sharedMaterial = mat;
             Box("Cliff", level.ground.transform, new Vector3(0, 30, 155), new Vector3(160, 60, 50), TerrainLayer).GetComponent<Renderer>().sharedMaterial = mat;
-            Box("Ground", level.segment1.transform, new Vector3(0, 69, 400), new Vector3(160, 20, 200), TerrainLayer);
+            Box("Ground", level.segment1.transform, new Vector3(0, 69, 290), new Vector3(160, 20, 200), TerrainLayer);
             Box("Ocean", mapGo.transform, new Vector3(0, -3, 100), new Vector3(1200, 0.1f, 1200), 4, false);
             Box("EdgeWall_L", level.segment0.transform, new Vector3(-80, 20, 60), new Vector3(2, 60, 240), MapLayer);
             Box("EdgeWall_R", level.segment0.transform, new Vector3(80, 20, 60), new Vector3(2, 60, 240), MapLayer);
@@ -157,8 +157,8 @@ namespace Example
             var fire = Node("Campfire", level.campRoot.transform, new Vector3(0, 60, 150));
             fire.AddComponent<Campfire>();
             Box("CampStone", fire.transform, new Vector3(0, 60.2f, 150), new Vector3(1.2f, 0.4f, 1.2f), TerrainLayer);
-            var camp1 = Node("Campfire_Root", level.segment1.transform, new Vector3(0, 79, 450));
-            Node("Campfire", camp1.transform, new Vector3(0, 79, 450)).AddComponent<Campfire>();
+            var camp1 = Node("Campfire_Root", level.segment1.transform, new Vector3(0, 79, 340));
+            Node("Campfire", camp1.transform, new Vector3(0, 79, 340)).AddComponent<Campfire>();
 
             for (int i = 0; i < 4; i++)
             {
@@ -191,9 +191,9 @@ namespace Example
             coco.AddComponent<Spawner>().spawnPool = SpawnPool.Coconut;
             var single = Node("SingleSpawner", level.segment0.transform, new Vector3(-30, 0.3f, 100));
             single.AddComponent<SingleItemSpawner>().prefab = level.prefabs["Mushroom"];
-            var props = Node("PropSpawner", level.segment1.transform, new Vector3(0, 79, 420));
+            var props = Node("PropSpawner", level.segment1.transform, new Vector3(0, 79, 320));
             props.AddComponent<PropSpawner>().props = new GameObject[0];
-            Prop("JunglePalmTree", level.segment1.transform, new Vector3(20, 79, 420), new Vector3(0.8f, 9, 0.8f));
+            Prop("JunglePalmTree", level.segment1.transform, new Vector3(20, 79, 320), new Vector3(0.8f, 9, 0.8f));
 
             level.map.segments = new[]
             {

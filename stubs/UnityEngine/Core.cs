@@ -272,11 +272,12 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => Live().FirstOrDefault(g => g.name == name && g.activeInHierarchy && g.scene.isLoaded);
 
+        static Material _defaultMaterial;
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = Primitives.Get(type);
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = _defaultMaterial ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
@@ -374,30 +375,53 @@ namespace UnityEngine
         Vector3 _lp, _ls = Vector3.one;
         Quaternion _lr = Quaternion.identity;
 
-        public Vector3 localPosition { get => _lp; set => _lp = value; }
-        public Quaternion localRotation { get => _lr; set => _lr = value; }
-        public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => _lp; set { _lp = value; Dirty(); } }
+        public Quaternion localRotation { get => _lr; set { _lr = value; Dirty(); } }
+        public Vector3 localScale { get => _ls; set { _ls = value; Dirty(); } }
+        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        // The world matrix is kept until this transform or one above it changes. A clean
+        // transform has clean ancestors, so a dirty one has only dirty descendants.
+        Matrix4x4 _l2w, _w2l;
+        bool _dirty = true, _dirtyInverse = true;
+        void Dirty()
+        {
+            if (_dirty) return;
+            _dirty = _dirtyInverse = true;
+            foreach (Transform c in children) c.Dirty();
+        }
 
         public Matrix4x4 localToWorldMatrix
         {
             get
             {
-                var m = Matrix4x4.TRS(_lp, _lr, _ls);
-                return parentT != null ? parentT.localToWorldMatrix * m : m;
+                if (_dirty)
+                {
+                    var m = Matrix4x4.TRS(_lp, _lr, _ls);
+                    _l2w = parentT != null ? parentT.localToWorldMatrix * m : m;
+                    _dirty = false;
+                }
+                return _l2w;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                if (_dirty || _dirtyInverse) { _w2l = localToWorldMatrix.inverse; _dirtyInverse = false; }
+                return _w2l;
+            }
+        }
 
         public Vector3 position
         {
             get => parentT != null ? parentT.TransformPoint(_lp) : _lp;
-            set => _lp = parentT != null ? parentT.InverseTransformPoint(value) : value;
+            set => localPosition = parentT != null ? parentT.InverseTransformPoint(value) : value;
         }
         public Quaternion rotation
         {
             get => parentT != null ? parentT.rotation * _lr : _lr;
-            set => _lr = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value;
+            set => localRotation = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentT != null ? Vector3.Scale(parentT.lossyScale, _ls) : _ls;
@@ -424,13 +448,14 @@ namespace UnityEngine
             Scene sc = go.scene;
             if (parentT != null) parentT.children.Remove(this);
             parentT = p;
+            _dirty = false; Dirty();
             if (p == null) go._scene = sc;
             if (p != null) p.children.Add(this);
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
-                _ls = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
+                localScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
             if (was && !go.Runs) EngineLoop.Deactivated(go);
             else if (!was && go.Runs) EngineLoop.Activated(go);
@@ -438,7 +463,7 @@ namespace UnityEngine
         static float Div(float a, float b) => b == 0f ? a : a / b;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _lp = p; _lr = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
@@ -451,7 +476,7 @@ namespace UnityEngine
         public void Rotate(Vector3 axis, float angle, Space space = Space.Self) => Rotate(Quaternion.AngleAxis(angle, axis), space);
         void Rotate(Quaternion q, Space space)
         {
-            if (space == Space.Self) _lr = _lr * q;
+            if (space == Space.Self) localRotation = _lr * q;
             else rotation = q * rotation;
         }
         public void RotateAround(Vector3 point, Vector3 axis, float angle)

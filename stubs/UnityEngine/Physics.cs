@@ -111,11 +111,12 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (destroyed || !enabled || go == null || !go.activeInHierarchy) return false;
+            if (destroyed || !enabled || go == null || !go.activeInHierarchy || !go.scene.isLoaded) return false;
             float len = ray.direction.magnitude;
             return len > 0f && Physics.Hit(this, ray.origin, ray.direction / len, maxDistance, out hitInfo);
         }
 
+        internal override void ResetRuntimeState() { _chain = null; }
         internal Frame Place() { Update(); return _frame; }
         internal void Aabb(out Vector3 lo, out Vector3 hi) { Update(); lo = _lo; hi = _hi; }
 
@@ -141,11 +142,13 @@ namespace UnityEngine
         bool Same()
         {
             int i = 0;
-            for (Transform t = transform; t != null; t = t.parent, i++)
+            for (Transform t = _chain[0]; t != null; t = t.parent, i++)
             {
                 if (i >= _chain.Length || !ReferenceEquals(_chain[i], t)) return false;
-                Quaternion r = t.localRotation, q = _rot[i];
-                if (!Geo.Eq(t.localPosition, _pos[i]) || !Geo.Eq(t.localScale, _scale[i]) || r.x != q.x || r.y != q.y || r.z != q.z || r.w != q.w) return false;
+                Vector3 p = t.localPosition, s = t.localScale, p0 = _pos[i], s0 = _scale[i];
+                Quaternion r = t.localRotation, r0 = _rot[i];
+                if (p.x != p0.x || p.y != p0.y || p.z != p0.z || s.x != s0.x || s.y != s0.y || s.z != s0.z
+                    || r.x != r0.x || r.y != r0.y || r.z != r0.z || r.w != r0.w) return false;
             }
             return i == _chain.Length;
         }
@@ -476,9 +479,9 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        Vector3 _velocity, _spin, _force, _accel, _moved, _movePos;
+        Vector3 _velocity, _spin, _force, _accel, _moved, _movePos, _last;
         Quaternion _turnTo;
-        bool _moveSet, _turnSet;
+        bool _moveSet, _turnSet, _placed;
         int _rest;
 
         public Vector3 linearVelocity { get => _velocity; set { _velocity = value; _rest = 0; } }
@@ -513,21 +516,26 @@ namespace UnityEngine
         /// <summary>True once a free body has rested on something for a few steps.</summary>
         public bool IsSleeping() => !isKinematic && _rest > 10;
 
-        internal override void ResetRuntimeState() { _force = _accel = _moved = Vector3.zero; _moveSet = _turnSet = false; _rest = 0; }
+        internal override void ResetRuntimeState() { _force = _accel = _moved = Vector3.zero; _moveSet = _turnSet = _placed = false; _rest = 0; }
         internal Vector3 Motion => isKinematic ? _moved : _velocity;
 
         internal void Step(float dt, List<Physics.Contact> contacts)
         {
             Transform t = transform;
-            Vector3 start = t.position;
             if (_moveSet) { t.position = _movePos; _moveSet = false; }
             if (_turnSet) { t.rotation = _turnTo; _turnSet = false; }
             if (isKinematic)
             {
-                _moved = (t.position - start) / dt;
+                // A kinematic body's velocity, for contacts, is how far it went since the last step.
+                _moved = _placed ? (t.position - _last) / dt : Vector3.zero;
+                _last = t.position;
+                _placed = true;
                 _force = _accel = Vector3.zero;
                 return;
             }
+            _placed = false;
+            // A body at rest stays put until a force, a velocity or a move wakes it.
+            if (_rest > 10 && _force == Vector3.zero && _accel == Vector3.zero) return;
 
             Vector3 v = _velocity;
             if (useGravity) v += Physics.gravity * dt;
@@ -573,6 +581,13 @@ namespace UnityEngine
                 float vn = Vector3.Dot(v, n);
                 if (vn < 0f) v -= n * vn;
                 if (n.y > 0.5f) resting = true;
+            }
+            if (resting)
+            {
+                // Friction on what it rests on slows the sliding, about 6 m/s each second.
+                Vector3 slide = new Vector3(v.x, 0f, v.z);
+                float speed = slide.magnitude, slow = 6f * dt;
+                v -= speed > slow ? slide * (slow / speed) : slide;
             }
             _velocity = v;
             _rest = resting && v.sqrMagnitude < 0.01f && w.sqrMagnitude < 0.01f ? _rest + 1 : 0;
@@ -726,20 +741,27 @@ namespace UnityEngine
             _lastSeen = n > 0 ? all[n - 1] : null;
         }
 
-        static bool Usable(Collider c, int mask, QueryTriggerInteraction q)
+        // A query wants a collider that is enabled, on a layer in the mask, not a trigger unless asked
+        // for, and (checked last, being the dearest) on an active object in a loaded scene.
+        static bool Wanted(Collider c, int mask, QueryTriggerInteraction q)
         {
             if (c.destroyed || !c.enabled || c.go == null) return false;
             if (((1 << c.go.layer) & mask) == 0) return false;
-            if (c.isTrigger && (q == QueryTriggerInteraction.Ignore || (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers))) return false;
-            return c.go.activeInHierarchy && c.go.scene.isLoaded;
+            return !c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+        }
+        static bool Live(Collider c) => c.go.activeInHierarchy && c.go.scene.isLoaded;
+
+        // Whether the ray may hit the collider: its world box is on the ray and it is live.
+        static bool Near(Collider c, Vector3 o, Vector3 d, float max)
+        {
+            c.Aabb(out Vector3 lo, out Vector3 hi);
+            return Geo.RayBox(o, d, max, lo, hi) && Live(c);
         }
 
         internal static bool Hit(Collider c, Vector3 o, Vector3 d, float max, out RaycastHit hit)
         {
             hit = default;
-            if (!(max >= 0f)) return false;
-            c.Aabb(out Vector3 lo, out Vector3 hi);
-            if (!Geo.RayBox(o, d, max, lo, hi) || !c.Cast(o, d, max, out float t, out Vector3 n) || t > max) return false;
+            if (!(max >= 0f) || !c.Cast(o, d, max, out float t, out Vector3 n) || t > max) return false;
             hit = new RaycastHit { point = o + d * t, normal = n, distance = t, collider = c };
             return true;
         }
@@ -752,7 +774,7 @@ namespace UnityEngine
             Vector3 d = direction / len;
             Refresh();
             foreach (Collider c in _colliders)
-                if (Usable(c, mask, q) && Hit(c, origin, d, max, out RaycastHit h)) res.Add(h);
+                if (Wanted(c, mask, q) && Near(c, origin, d, max) && Hit(c, origin, d, max, out RaycastHit h)) res.Add(h);
             return res;
         }
 
@@ -764,7 +786,7 @@ namespace UnityEngine
             Transform own = body.transform;
             foreach (Collider c in _colliders)
             {
-                if (!Usable(c, AllLayers, QueryTriggerInteraction.Ignore) || c.transform.IsChildOf(own)) continue;
+                if (!Wanted(c, AllLayers, QueryTriggerInteraction.Ignore) || !Near(c, o, d, max) || c.transform.IsChildOf(own)) continue;
                 if (Hit(c, o, d, max, out RaycastHit h) && (!any || h.distance < hit.distance)) { hit = h; any = true; }
             }
             return any;
@@ -776,9 +798,9 @@ namespace UnityEngine
             Refresh();
             foreach (Collider c in _colliders)
             {
-                if (!Usable(c, mask, q)) continue;
+                if (!Wanted(c, mask, q)) continue;
                 c.Aabb(out Vector3 clo, out Vector3 chi);
-                if (Geo.Overlap(lo, hi, clo, chi) && test(c)) res.Add(c);
+                if (Geo.Overlap(lo, hi, clo, chi) && Live(c) && test(c)) res.Add(c);
             }
             return res;
         }
@@ -842,7 +864,6 @@ namespace UnityEngine
 
         internal Vector3 Point(Vector3 p) => o + x * p.x + y * p.y + z * p.z;
         internal Vector3 Vector(Vector3 v) => x * v.x + y * v.y + z * v.z;
-        internal bool Same(Frame f) => Geo.Eq(o, f.o) && Geo.Eq(x, f.x) && Geo.Eq(y, f.y) && Geo.Eq(z, f.z);
 
         internal bool Inverse(out Frame inv)
         {
@@ -1078,7 +1099,6 @@ namespace UnityEngine
     /// <summary>Shape maths shared by the colliders.</summary>
     internal static class Geo
     {
-        internal static bool Eq(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         internal static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         internal static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         internal static float Clamp(float v, float h) => v < -h ? -h : v > h ? h : v;
