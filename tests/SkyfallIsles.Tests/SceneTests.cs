@@ -189,6 +189,19 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
+        public void ScanFallsBackWithoutActiveSpawnPointsOrWater()
+        {
+            var r = Run.Start(l =>
+            {
+                foreach (var sp in l.spawns) sp.gameObject.SetActive(false);
+                Object.DestroyImmediate(GameObject.Find("Ocean"));
+            }).For(2f);
+            Assert.True(r.Has("没有激活的出生点，只能用全部出生点"));
+            Assert.True(r.Has("没找到水面，按出生点地面估算"));
+            Assert.True(World.Instance.built);
+        }
+
+        [Fact]
         public void J12_FarIslandsHideTwentySecondsAfterEveryoneReachesSegmentTwo()
         {
             var r = Run.Start().For(2f);
