@@ -104,8 +104,7 @@ public class LightVolume : MonoBehaviour
     {
         if (lightMapData == null) return;
         lightMapData.Decompress();
-        if (lightMapData.Uncompressed != null && !(Shader.GetGlobalTexture("_LightMap") is RenderTexture))
-            Shader.SetGlobalTexture("_LightMap", lightMapData.Uncompressed);
+        if (lightMapData.Uncompressed != null) Shader.SetGlobalTexture("_LightMap", lightMapData.Uncompressed);
     }
 }
 

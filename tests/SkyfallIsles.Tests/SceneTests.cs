@@ -125,6 +125,11 @@ namespace SkyfallIsles.Tests
             Assert.True(ch.warps.Count > warps);
             Assert.True(ch.Center.y > hit.point.y);
             Assert.True(_f.R.Has("检查出生点: 抬高"));
+            foreach (var sp in Object.FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None))
+            {
+                var p = sp.transform.position;
+                if (shore.Raycast(new Ray(p + Vector3.up * 8f, Vector3.down), out var over, 8f)) Assert.True(over.point.y < p.y, sp.name);
+            }
         }
 
         [Fact]
