@@ -34,6 +34,7 @@ namespace Example
     public static class Host
     {
         public const int TerrainLayer = 20, MapLayer = 21;
+        public const int ItemLayer = 22; // items are neither terrain nor map: ground probes pass through them
         static ConsoleLogListener _console;
         static DiskLogListener _disk;
 
@@ -108,7 +109,7 @@ namespace Example
             SceneManager.MakePrefab(go);
             go.AddComponent<PhotonView>();
             foreach (var t in components) go.AddComponent(t);
-            var model = Box(name + "_Model", go.transform, Vector3.zero, Vector3.one * 0.4f, 0);
+            var model = Box(name + "_Model", go.transform, Vector3.zero, Vector3.one * 0.4f, go.GetComponent<Item>() != null ? ItemLayer : 0);
             model.transform.SetParent(go.transform, false);
             level.prefabs[name] = go;
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[name] = go;
