@@ -45,6 +45,8 @@ namespace Example
         {
             EngineLoop.Reset();
             PhotonHost.ResetAll();
+            // A fresh game process: no patches left from an earlier start in this one.
+            new HarmonyLib.Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
             Chainloader.PluginInfos.Clear();
             Paths.SetGameRoot(root);
             Directory.CreateDirectory(Paths.BepInExRootPath);

@@ -598,6 +598,8 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal Func<bool> wait;
         internal bool done;
+        /// <summary>Waiting for the next physics step, which resumes it (WaitForFixedUpdate).</summary>
+        internal bool onFixed;
     }
 
     /// <summary>
@@ -632,6 +634,7 @@ namespace UnityEngine
                 Time.deltaTime = Time.fixedDeltaTime;
                 foreach (var mb in Behaviours()) if (mb.enabled) Send(mb, "FixedUpdate");
                 Physics.Simulate(Time.fixedDeltaTime);
+                foreach (var c in _routines.ToArray()) if (!c.done && c.onFixed && !c.wait()) Advance(c);
                 Time.deltaTime = keep;
             }
             foreach (var mb in Behaviours()) if (mb.enabled && mb.started) Send(mb, "Update");
@@ -718,6 +721,7 @@ namespace UnityEngine
         static void Advance(Coroutine c)
         {
             c.wait = null;
+            c.onFixed = false;
             while (!c.done)
             {
                 if (c.owner.destroyed || !c.owner.go.Runs) { c.done = true; return; }
@@ -730,8 +734,10 @@ namespace UnityEngine
                 object y = top.Current;
                 switch (y)
                 {
-                    case null: case WaitForEndOfFrame _: case WaitForFixedUpdate _:
+                    case null: case WaitForEndOfFrame _:
                         c.wait = NextFrame(); return;
+                    case WaitForFixedUpdate _:
+                        float step = Time.fixedTime; c.onFixed = true; c.wait = () => Time.fixedTime == step; return;
                     case WaitForSeconds w:
                         float until = Time.time + w.seconds; c.wait = () => Time.time < until - 1e-5f; return;
                     case Coroutine other:
