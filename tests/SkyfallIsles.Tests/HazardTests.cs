@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Example;
 using Photon.Pun;
@@ -206,7 +205,6 @@ namespace SkyfallIsles.Tests
             For(1.2f, null, 0.1f);
             Assert.False(rock.visual.gameObject.activeSelf);
             Assert.False(rock.col.enabled);
-            float gone = Time.time;
 
             For(rock.respawn - 1f, null, 0.25f);
             Assert.False(rock.col.enabled);
@@ -231,8 +229,8 @@ namespace SkyfallIsles.Tests
                               () => { Put(first.position + Vector3.up); plank.Collide(C, null, C.GetBodypart(BodypartType.Torso)); }, 0.1f));
 
             // It shakes for a while, then the planks drop one after another.
-            var fell = new List<float>();
             Assert.True(Until(() => !first.GetComponent<Collider>().enabled, 6f, null, 0.1f));
+            Assert.NotEmpty(GamefeelHandler.instance.shakes);
             Assert.True(last.GetComponent<Collider>().enabled);
             Assert.True(Until(() => !last.GetComponent<Collider>().enabled, 2f, null, 0.1f));
             Assert.True(first.localPosition.y < last.localPosition.y);
@@ -279,9 +277,13 @@ namespace SkyfallIsles.Tests
             Assert.Single(C.refs.afflictions.thorns);
             Assert.True(Status(CharacterAfflictions.STATUSTYPE.Thorns) > 0f);
 
+            // The copied cactus model gets the game's sticking part on its collider, and no harm of its own.
             var cactus = All<StickyCactus>().First();
+            Assert.StartsWith("SKI_Tree_Cactus", cactus.transform.parent.name);
             Assert.NotNull(cactus.GetComponent<Collider>());
-            Assert.False(cactus.GetComponent<CollisionModifier>().applyEffects);
+            cactus.GetComponent<CollisionModifier>().Collide(C, null, torso);
+            Assert.Empty(C.forces);
+            Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Injury));
 
             var fungus = All<ClimbModifierSurface>().First(s => s.applyStatus && s.statusType == CharacterAfflictions.STATUSTYPE.Poison);
             fungus.Climb(C, 0.1f);
@@ -713,9 +715,6 @@ namespace SkyfallIsles.Tests
         [Fact]
         public void J19_VanillaFallRespawnLeavesTheFallToTheGame()
         {
-            var main = P.Get(P.route[2]);
-            Put(main.top + Vector3.up);
-            For(0.5f);
             C.data.isGrounded = false;
             Put(new Vector3(60f, P.seaY - 2f, 100f));
             For(0.5f);
