@@ -143,12 +143,6 @@ public class Character : MonoBehaviourPun
 
     bool isLocalPlayer;
 
-    void Awake()
-    {
-        AllCharacters.Add(this);
-        if (isLocalPlayer) localCharacter = this;
-    }
-
     void OnEnable()
     {
         if (!AllCharacters.Contains(this)) AllCharacters.Add(this);

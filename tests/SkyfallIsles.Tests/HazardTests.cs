@@ -46,8 +46,6 @@ namespace SkyfallIsles.Tests
             model.transform.localScale = new Vector3(0.8f, 3f, 0.8f);
             cactus.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, new Renderer[] { model.GetComponent<Renderer>() }) });
             AudioClip.Create("wind_gust", 44100 * 3, 1, 44100, false);
-            // The game's chain model is drawn with a material of its own.
-            level.prefabs["ChainVine"].GetComponentInChildren<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "M_Chain" };
         }
     }
 
