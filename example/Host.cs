@@ -72,6 +72,8 @@ namespace Example
             SceneManager.LoadScene("Level_0");
             var level = BuildLevel();
             edit?.Invoke(level);
+            // The player's own character comes once the game is in its room.
+            level.local = Character.Create("Player", new Vector3(0, 0, 2), true);
             level.map.InitializeMap();
             return level;
         }
@@ -224,7 +226,6 @@ namespace Example
             }
             level.light.SetData(lm);
 
-            level.local = Character.Create("Player", new Vector3(0, 0, 2), true);
             var cam = new GameObject("Main Camera") { tag = "MainCamera" };
             level.camera = cam.AddComponent<Camera>();
             cam.transform.position = new Vector3(0, 2, -4);

@@ -112,13 +112,16 @@ public class Character : MonoBehaviourPun
     public bool IsLocal => photonView == null || photonView.IsMine;
     public Vector3 Center => refs.ragdoll != null && refs.ragdoll.partList.Count > 0 ? refs.ragdoll.partList[0].transform.position : transform.position;
 
-    /// <summary>Stand-in only: makes a character with a torso, as the game's prefab has.</summary>
+    /// <summary>
+    /// Stand-in only: makes a character with a torso, as the game's prefab has; a local one is
+    /// owned by the local player, another by an actor that is not in this room.
+    /// </summary>
     public static Character Create(string name, Vector3 at, bool local)
     {
         var go = new GameObject(name);
         go.SetActive(false);
         go.transform.position = at;
-        go.AddComponent<PhotonView>();
+        go.AddComponent<PhotonView>().OwnerActorNr = local ? PhotonNetwork.LocalPlayer.ActorNumber : -1;
         var c = go.AddComponent<Character>();
         var torso = new GameObject("Torso");
         torso.transform.SetParent(go.transform, false);

@@ -114,6 +114,14 @@ namespace SkyfallIsles.Tests
             Until(g, "✓ 第一关已替换成浮空群岛", 30f);
             Assert.True(g.Has($"收到房主的地图: 种子 {_m.Seed}"));
             Assert.Equal(_m.Tops, World.Instance.plan.islands.Select(s => s.top));
+
+            // The guest's own character sets off traps too.
+            var rock = World.Instance.builder.Shaky.Values.First();
+            rock.GetComponent<CollisionModifier>().Collide(Character.localCharacter, null, null);
+            var sent = Assert.Single(PhotonHost.Events, e => e.Code == NetSync.EventCode);
+            Assert.Equal(ReceiverGroup.All, sent.Receivers);
+            Assert.Equal(new object[] { 1, rock.id, 0f }, (object[])sent.Content);
+            Assert.True(g.Has($"石头 #{rock.id} 开始抖动"));
         }
 
         [Theory]
