@@ -40,7 +40,8 @@ namespace Example
 
         /// <summary>
         /// Loads the plug-in from the folder root (its BepInEx/ lives there), builds the first
-        /// level, lets edit change it (room, options), then calls MapHandler.InitializeMap.
+        /// level, lets edit change it (room, options), then makes the player's own character
+        /// (level.local is null until then) and calls MapHandler.InitializeMap.
         /// </summary>
         public static Level Start(string root, bool console = true, Action<Level> edit = null)
         {
