@@ -1296,7 +1296,7 @@ namespace SkyfallIsles
                     mn.startSize = new ParticleSystem.MinMaxCurve(0.05f, 0.13f);
                     mn.gravityModifier = -0.06f; mn.maxParticles = 500;
                     em.rateOverTime = Mathf.Clamp(reach * reach * 0.018f, 25f, 70f);
-                    sh.scale = new Vector3(reach, 1f, reach);
+                    sh.scale = new Vector3(reach, reach, 1f);
                     sh.rotation = new Vector3(-90, 0, 0);
                     nz.strength = 1.2f; nz.frequency = 0.6f; nz.scrollSpeed = 0.5f;
                     c0 = new Color(1f, 0.55f, 0.15f, 1f); c1 = new Color(1f, 0.25f, 0.05f, 1f);

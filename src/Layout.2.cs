@@ -354,7 +354,7 @@ public static class Layout
                     bool big = rng.P(0.5f);
                     float d = big ? rng.R(8f, 16f) : rng.R(2f, 4.5f);
                     if (acc + d > drop) d = drop - acc;
-                    kind.Add(big && d > 6f ? StepKind.HardDrop : StepKind.Drop);
+                    kind.Add(big && d > 6f ? StepKind.BigDrop : StepKind.Drop);
                     lifts.Add(-d); acc += d;
                 }
             }

@@ -704,7 +704,7 @@ public class Slime : Mob
         Vector3 off = p - home; off.y = 0;
         // The leash stops the slime at homeR while keeping the new height. A player just outside
         // the range is followed only to the edge.
-        if (off.magnitude > spec.homeR) p = home + off.normalized * spec.homeR + Vector3.up * p.y;
+        if (off.magnitude > spec.homeR) p = home + off.normalized * spec.homeR + Vector3.up * (p.y - home.y);
         // The slime moves only when ground exists under the new point within 1.6 m of its current
         // height. Otherwise it stands idle instead of stepping off a ledge.
         if (Ground(p, 2.5f, 4f, out float gy) && Mathf.Abs(gy - transform.position.y) < 1.6f)

@@ -120,7 +120,7 @@ namespace SkyfallIsles
             + (driftAmp > 0f ? driftAmp : 0f)
             + (driftH   > 0f ? driftH   : 0f)
             + (spin != 0f ? 2f * radius * 0.71f : 0f)
-            + (tumbleHeading != 0f ? 2f * radius * 0.71f : 0f);  // 翻滚时竖直尺寸也扫过水平面
+            + (tumble != 0f ? 2f * radius * 0.71f : 0f);  // 翻滚时竖直尺寸也扫过水平面
     }
 
     /// <summary>

@@ -1332,10 +1332,10 @@ internal static class SceneScan
             }
 
             HashSet<string> names = [];
-            // This call also adds to PrefabProps, so havePrefabs below counts this segment's
-            // prefabs as well as the shore's.
+            // This call also adds to PrefabProps, so havePrefabs below leaves this segment's
+            // prefabs out and counts only those adopted before it.
             int count = CollectPrefabs(s.segmentParent, k.trees, k.rocks, k.bushes);
-            bool havePrefabs = PrefabProps > 0;
+            bool havePrefabs = PrefabProps > count;
             // 预制体够多（或者海滩也没有预制体）时只用预制体
             bool prefabsOnly = count > 0 && (count >= 10 || !havePrefabs);
             int fromPrefabs = count;

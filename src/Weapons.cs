@@ -77,6 +77,7 @@ namespace SkyfallIsles
         void LateUpdate()
         {
             var chars = Character.AllCharacters;
+            int seen = 0;
             for (int n = 0; n < chars.Count; n++)
             {
                 var c = chars[n];
@@ -92,13 +93,14 @@ namespace SkyfallIsles
                     if (!_announced && c.IsLocal) { _announced = true; Log.Info(Cat, "开局武器：剑（手上空着时显示，左键挥砍）"); }
                 }
 
+                seen++;
                 bool show = Shows(c);
                 if (sw.gameObject.activeSelf != show) sw.gameObject.SetActive(show);
                 if (show) Place(c, sw);
             }
-            // Stale entries are swept only when the table holds more swords than there are
-            // characters.
-            if (_swords.Count > Character.AllCharacters.Count)
+            // Stale entries are swept only when the table holds more swords than the players
+            // served this frame (bots get none).
+            if (_swords.Count > seen)
             {
                 // 走完的会掉线，把字典里空掉的清掉
                 var dead = new List<Character>();

@@ -103,12 +103,12 @@ namespace SkyfallIsles
                 return;
             }
             string bad = FindConflicts();
+            ConflictText = "";
             if (bad.Length > 0)
             {
                 ConflictText = "可能冲突：" + bad + " 也会改第一关，地图可能会乱，建议二选一。";
                 Log.Warn(Cat, ConflictText);
             }
-            ConflictText = "";
             var go = new GameObject("SkyfallIsles_World");
             Instance = go.AddComponent<World>();
             Instance._scene = SceneManager.GetActiveScene().name;
