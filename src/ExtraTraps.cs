@@ -37,7 +37,7 @@ public class ShakyRock : MonoBehaviour
         if (_st != St.Idle || c == null || !c.IsLocal || Time.time < _lastSend + 1f) return;
         _lastSend = Time.time;
         // Touching does not start the shake here; the state changes only when OnNetTouch runs.
-        NetSync.Send(1, id, 0f);
+        NetSync.Send(EventKind.ShakyTouch, id, 0f);
     }
 
     public void OnNetTouch()

@@ -41,7 +41,7 @@ public class SkyBridge : MonoBehaviour
         // respawn, and within 1.5 s of the last send.
         if (_st != St.Idle || Time.time < _cool || c == null || !c.IsLocal || Time.time < _lastSend + 1.5f) return;
         _lastSend = Time.time;
-        NetSync.Send(2, id, 0f);
+        NetSync.Send(EventKind.BridgeTouch, id, 0f);
     }
 
     public void OnNetTouch()
@@ -166,7 +166,7 @@ public class SpikeTrap : MonoBehaviour
         if (_st == St.Idle && me != null && Time.time > _cool && Time.time > _lastSend + 1f && Inside(me) && me.data.isGrounded)
         {
             _lastSend = Time.time;
-            NetSync.Send(3, id, 0f);
+            NetSync.Send(EventKind.SpikeTrigger, id, 0f);
         }
 
         switch (_st)
@@ -271,7 +271,7 @@ public class SpiderAmbush : MonoBehaviour
                     Vector3 d = me.Center - transform.position;
                     if (d.y < -1f && d.y > -9f && new Vector2(d.x, d.z).magnitude < 4.5f)
                     {
-                        NetSync.Send(6, id, 0f);
+                        NetSync.Send(EventKind.SpiderDrop, id, 0f);
                         // The drop starts here right after code 6 is sent, and local = true marks
                         // this client as the one allowed to bite.
                         Trigger(me.Center, true);

@@ -51,7 +51,7 @@ namespace SkyfallIsles
                     _nextSend = Time.time + 0.4f;
                     // Reports are throttled to one every 0.4 s. Held stays true for 0.9 s after
                     // the last one, so a player standing still keeps it unbroken.
-                    NetSync.Send(7, id, 0f);
+                    NetSync.Send(EventKind.TempleHold, id, 0f);
                 }
             }
         }

@@ -1696,25 +1696,25 @@ public class World : MonoBehaviour
         if (!built) return;
         switch (kind)
         {
-            case 1:
+            case EventKind.ShakyTouch:
                 if (builder.Shaky.TryGetValue(id, out var shaky)) shaky.OnNetTouch();
                 break;
-            case 2:
+            case EventKind.BridgeTouch:
                 if (builder.Bridges.TryGetValue(id, out var bridge)) bridge.OnNetTouch();
                 break;
-            case 3:
+            case EventKind.SpikeTrigger:
                 if (builder.Spikes.TryGetValue(id, out var spike)) spike.OnNetTrigger();
                 break;
-            case 4:
+            case EventKind.VineGrab:
                 OnVineGrab(id);
                 break;
-            case 6:
+            case EventKind.SpiderDrop:
                 // Spider events from this client are ignored; only remote ones trigger the drop
                 // here.
                 if (!fromMe && builder.Spiders.TryGetValue(id, out var spider))
                     spider.Trigger(spider.transform.position + Vector3.down * 4f, false);
                 break;
-            case 7:
+            case EventKind.TempleHold:
                 if (builder.Temples.TryGetValue(id, out var temple)) temple.OnNetHold();
                 break;
         }
@@ -1778,7 +1778,7 @@ public class World : MonoBehaviour
                 if (plan.vines[kv.Key].rot && !_vineRotStart.ContainsKey(kv.Key) && !_vineGone.Contains(kv.Key))
                 {
                     _vineRotStart[kv.Key] = Time.time;
-                    NetSync.Send(4, kv.Key, 0f);
+                    NetSync.Send(EventKind.VineGrab, kv.Key, 0f);
                 }
                 break;
             }
