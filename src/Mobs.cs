@@ -622,10 +622,10 @@ public class Slime : Mob
 
     protected override string AnimName(int s, out bool loop)
     {
-        loop = s == 0 || s == 1;
+        loop = s == AIdle || s == AMove;
         // Hit (3) reuses the Attack animation, and Spawn (5) falls back to Idle. Only Idle and
         // Walk loop.
-        return s switch { 1 => "Walk", 2 => "Attack", 4 => "Death", 3 => "Attack", _ => "Idle" };
+        return s switch { AMove => "Walk", AAttack => "Attack", ADeath => "Death", AHit => "Attack", _ => "Idle" };
     }
 
     public override string HintText(Character c)
@@ -648,7 +648,7 @@ public class Slime : Mob
         // holds its hit pose and doesn't chase.
         if (!alive) return;
         if (Time.time < freezeUntil) return;
-        if (Time.time < _hurtUntil) { animState = 3; return; }
+        if (Time.time < _hurtUntil) { animState = AHit; return; }
 
         // The slime chases the nearest player within 11 m who is no more than 4 m above or below
         // it.
@@ -663,7 +663,7 @@ public class Slime : Mob
             if (d < (Small ? 1.1f : 1.6f) && Time.time > _nextBump)
             {
                 _nextBump = Time.time + 1.6f;
-                animState = 2;
+                animState = AAttack;
                 Vector3 dir = _target.Center - transform.position; dir.y = 0;
                 dir = dir.sqrMagnitude > 0.01f ? dir.normalized : transform.forward;
                 float push = Small ? 0.6f : 1f;
@@ -692,11 +692,11 @@ public class Slime : Mob
 
         // For the first 0.6 s after a bump (the cooldown is 1.6 s, minus 1) the slime holds still
         // in its attack pose.
-        if (Time.time < _nextBump - 1f) { animState = 2; return; }   // 刚弹完定一下
+        if (Time.time < _nextBump - 1f) { animState = AAttack; return; }   // 刚弹完定一下
 
         Vector3 to = goal - transform.position;
         to.y = 0;
-        if (to.magnitude < 0.4f) { animState = 0; return; }
+        if (to.magnitude < 0.4f) { animState = AIdle; return; }
         // The step is clamped so it never overshoots the goal. For example, at speed 2.6 and dt
         // 0.02 it moves 0.052 m.
         Vector3 step = to.normalized * Mathf.Min(speed * dt, to.magnitude);
@@ -712,9 +712,9 @@ public class Slime : Mob
             p.y = gy;
             transform.position = p;
             Face(goal, dt);
-            animState = 1;
+            animState = AMove;
         }
-        else animState = 0;
+        else animState = AIdle;
     }
 
     public override void HostHit(int dmg, Vector3 dir, int kind, int actor)
@@ -742,7 +742,7 @@ public class Slime : Mob
         switch (act)
         {
             case MobManager.ActDie:
-                alive = false; _deadAt = Time.time; animState = 4;
+                alive = false; _deadAt = Time.time; animState = ADeath;
                 // The collider is turned off immediately, so the corpse ignores further thrown
                 // items while it fades.
                 col.enabled = false;
@@ -759,13 +759,13 @@ public class Slime : Mob
                 home = a;
                 SnapToGround();
                 SetActive(true);
-                animState = 0;
+                animState = AIdle;
                 // Holds the children still for 0.5 s after they appear.
                 _hurtUntil = Time.time + 0.5f;
                 break;
             case MobManager.ActFlinch:
                 _hurtUntil = Time.time + 0.4f;
-                animState = 3;
+                animState = AHit;
                 // Only the host moves the slime back. Clients receive the new position through
                 // state packets.
                 if (NetSync.IsHost) KnockBack(b, 1.2f);

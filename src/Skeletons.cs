@@ -50,9 +50,9 @@ public class SkeletonArcher : Mob
 
     protected override string AnimName(int s, out bool loop)
     {
-        // Only states 0 and 1 loop. The Attack, Death and Spawn clips play once.
-        loop = s == 0 || s == 1;
-        return s switch { 1 => "Running", 2 => "Attack", 4 => "Death", 5 => "Spawn", _ => "Idle" };
+        // Only Idle and Running loop. The Attack, Death and Spawn clips play once.
+        loop = s == AIdle || s == AMove;
+        return s switch { AMove => "Running", AAttack => "Attack", ADeath => "Death", ASpawn => "Spawn", _ => "Idle" };
     }
 
     public override string HintText(Character c)
@@ -73,13 +73,13 @@ public class SkeletonArcher : Mob
             // therefore never delays recovery, and a collapsed or rising skeleton never aims or
             // shoots.
             case St.Down:
-                animState = 4;
+                animState = ADeath;
                 // After 12 s the host moves to Rise and broadcasts act 5, so every client plays
                 // the Spawn clip.
-                if (_t > DownTime) { _st = St.Rise; _t = 0; MobManager.SendAct(id, 5, transform.position, Vector3.zero); }
+                if (_t > DownTime) { _st = St.Rise; _t = 0; MobManager.SendAct(id, MobManager.ActRise, transform.position, Vector3.zero); }
                 return;
             case St.Rise:
-                animState = 5;
+                animState = ASpawn;
                 // Rising takes 2.6 s. Then hp refills to maxHp, so the skeleton needs three more
                 // hits to collapse again.
                 if (_t > 2.6f) { _st = St.Watch; _t = 0; hp = maxHp; }
@@ -98,11 +98,11 @@ public class SkeletonArcher : Mob
             if (Time.time > _nextShove)
             {
                 _nextShove = Time.time + 1.8f;
-                animState = 2;
+                animState = AAttack;
                 Vector3 away = near.Center - transform.position; away.y = 0; away = away.normalized;
                 // The push is the flat direction away from the skeleton times 70, plus 25 upward.
                 // It is sent as act 1 together with the shoved player's actor number.
-                MobManager.SendAct(id, 1, away * 70f + Vector3.up * 25f, new(0.04f, 0f, 0.15f),
+                MobManager.SendAct(id, MobManager.ActHurtPlayer, away * 70f + Vector3.up * 25f, new(0.04f, 0f, 0.15f),
                     MobManager.ActorOf(near));
             }
             return;
@@ -115,7 +115,7 @@ public class SkeletonArcher : Mob
 
         if (_target == null)
         {
-            animState = 0; _st = St.Watch;
+            animState = AIdle; _st = St.Watch;
             // Slerp factor 1 − e^(−2·dt) makes the turn frame-rate independent: at dt = 0.016 it
             // covers about 3.2% of the remaining angle per frame.
             transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(_restFacing), 1f - Mathf.Exp(-2f * dt));
@@ -126,12 +126,12 @@ public class SkeletonArcher : Mob
         switch (_st)
         {
             case St.Watch:
-                animState = 0;
+                animState = AIdle;
                 // _t is reset on entering Draw, so the draw lasts 0.55 s before the arrow leaves.
-                if (Time.time > _nextShot) { _st = St.Draw; _t = 0; animState = 2; }
+                if (Time.time > _nextShot) { _st = St.Draw; _t = 0; animState = AAttack; }
                 break;
             case St.Draw:
-                animState = 2;
+                animState = AAttack;
                 if (_t > 0.55f)
                 {
                     Shoot(_target);
@@ -187,7 +187,7 @@ public class SkeletonArcher : Mob
         // Speed stays exactly 26, split between the horizontal direction and the vertical by the
         // chosen angle.
         Vector3 v = flatR.normalized * Mathf.Cos(off) * spd + Vector3.up * Mathf.Sin(off) * spd;
-        MobManager.SendAct(id, 2, from, v);
+        MobManager.SendAct(id, MobManager.ActArrow, from, v);
     }
 
     public override void HostHit(int dmg, Vector3 dir, int kind, int actor)
@@ -202,7 +202,7 @@ public class SkeletonArcher : Mob
                 // Switching to Gone first makes every later hit return at once, so the loot drops
                 // only one time.
                 _st = St.Gone;
-                MobManager.SendAct(id, 6, transform.position, dir, actor);
+                MobManager.SendAct(id, MobManager.ActKick, transform.position, dir, actor);
                 MobManager.DropLoot(SpawnPool.SkullsOnSkalar, transform.position + Vector3.up * 0.5f, 1);
             }
             return;
@@ -218,11 +218,11 @@ public class SkeletonArcher : Mob
             _st = St.Down; _t = 0;
             // Act 4 makes every client switch to the collapsed state. A non-lethal hit sends act 8
             // instead.
-            MobManager.SendAct(id, 4, transform.position, dir, actor);
+            MobManager.SendAct(id, MobManager.ActCollapse, transform.position, dir, actor);
         }
         else
         {
-            MobManager.SendAct(id, 8, transform.position, dir, actor);
+            MobManager.SendAct(id, MobManager.ActFlinch, transform.position, dir, actor);
         }
     }
 
@@ -230,9 +230,9 @@ public class SkeletonArcher : Mob
     protected override void Update()
     {
         base.Update();
-        // This runs on every client. animState 4 is set by HostTick on the host and by OnAct act 4
+        // This runs on every client. ADeath is set by HostTick on the host and by OnAct ActCollapse
         // on clients, so each machine detects kicks from its own player.
-        if (animState == 4 && alive && active && Time.time > _kickSent + 1f)
+        if (animState == ADeath && alive && active && Time.time > _kickSent + 1f)
         {
             var lc = Character.localCharacter;
             if (lc != null && !lc.data.dead)
@@ -259,29 +259,29 @@ public class SkeletonArcher : Mob
     {
         switch (act)
         {
-            case 2: // 发射
+            case MobManager.ActArrow: // 发射
                 Arrow.Fire(a, b, id);
                 if (body != null) body.Play("Attack");
                 break;
-            case 4:
-                animState = 4;
+            case MobManager.ActCollapse:
+                animState = ADeath;
                 if (body != null) body.Play("Death");
                 Log.Info(Cat, $"骷髅 #{id} 散架了，{DownTime:F0} 秒后会重新站起来");
                 break;
-            case 5:
-                animState = 5;
+            case MobManager.ActRise:
+                animState = ASpawn;
                 if (body != null) body.Play("Spawn");
                 break;
-            case 6: // 被踢起飞（碎成骨头飞下岛）
+            case MobManager.ActKick: // 被踢起飞（碎成骨头飞下岛）
                 // Clearing alive stops further kick reports from Update, and disabling the
                 // collider stops collisions while the bones fly.
                 alive = false;
-                animState = 4;
+                animState = ADeath;
                 if (col != null) col.enabled = false;
                 StartCoroutine(FlyOff(b));
                 Log.Info(Cat, $"骷髅 #{id} 的骨头被踢下岛了");
                 break;
-            case 8: // 受击(非致命)
+            case MobManager.ActFlinch: // 受击(非致命)
                 // 没散架时重播 Idle
                 if (body != null && animState != 4) body.Play("Idle", true);
                 break;
