@@ -29,7 +29,7 @@ public class NetSync : MonoBehaviour
     /// <summary>
     /// Compared with the version key of every other player and of the room.
     /// </summary>
-    internal const string ThisVersion = "0.1.49";
+    internal const string ThisVersion = Plugin.VERSION;
 
     public static NetSync Instance;
     bool _subscribed;

@@ -75,7 +75,7 @@ namespace SkyfallIsles
 
             // Both strings must parse, otherwise the result counts as a failure rather than as up
             // to date.
-            if (!TryVersion(Latest, out System.Version remote) || !TryVersion("0.1.49", out System.Version local))
+            if (!TryVersion(Latest, out System.Version remote) || !TryVersion(Plugin.VERSION, out System.Version local))
             {
                 Status = State.Failed;
                 Log.Info(Cat, "看不懂雷霆商店返回的版本号: '" + Latest + "'");
@@ -83,8 +83,8 @@ namespace SkyfallIsles
             }
             // Components compare as numbers, so "0.1.100" is newer than "0.1.49" although it sorts
             // lower as text.
-            if (remote > local) { Status = State.Available; Log.Info(Cat, "发现新版本 " + Latest + "（当前 0.1.49）"); }
-            else { Status = State.UpToDate; Log.Info(Cat, "已是最新版本（0.1.49）"); }
+            if (remote > local) { Status = State.Available; Log.Info(Cat, "发现新版本 " + Latest + "（当前 " + Plugin.VERSION + "）"); }
+            else { Status = State.UpToDate; Log.Info(Cat, "已是最新版本（" + Plugin.VERSION + "）"); }
         }
 
         public static void Dismiss()
