@@ -648,7 +648,7 @@ public class World : MonoBehaviour
         // Example: Root/SKI_Tree_3/SKI_Rock_1/Mesh gives SKI_Tree_3. Returns null when no ancestor
         // has a decor name, and for objects outside _root it stops at the scene root.
         Transform top = null;
-        for (var q = t; q != null && q != (Component)_root; q = q.parent)
+        for (var q = t; q != null && q != _root; q = q.parent)
             if (IsDecorName(q.name)) top = q;
         return top;
     }
@@ -685,14 +685,14 @@ public class World : MonoBehaviour
 
         // 我们树下的所有装饰组：网格包围盒再并上启用的碰撞体
         var decor = new List<(Transform t, Bounds b)>();
-        var onIt = new HashSet<Transform>();
+        var measured = new HashSet<Transform>();
         // Includes inactive children so hidden decor groups are measured too.
         foreach (var tr in _root.GetComponentsInChildren<Transform>(true))
         {
             if (!IsDecorName(tr.name)) continue;
             var dr = DecorRoot(tr);
             // Each group is measured once, however many decor-named children it holds.
-            if (dr == null || !onIt.Add(dr)) continue; //每个装饰组只算一次
+            if (dr == null || !measured.Add(dr)) continue; //每个装饰组只算一次
             var b = SceneScan.MeshBounds(dr.gameObject);
             // Mesh bounds grow to include enabled colliders, so invisible blockers count.
             foreach (var col in dr.GetComponentsInChildren<Collider>()) if (col.enabled) b.Encapsulate(col.bounds);
@@ -797,18 +797,18 @@ public class World : MonoBehaviour
                 // footprint.
                 if (s.top.x + reach < q.min.x || s.top.x - reach > q.max.x ||
                     s.top.z + reach < q.min.z || s.top.z - reach > q.max.z) continue;
-                float topLo = s.MoveLo - 1f, withHi = s.MoveHi + 2.5f;
-                if (withHi < q.min.y || topLo > q.max.y) continue;
+                float bandLo = s.MoveLo - 1f, bandHi = s.MoveHi + 2.5f;
+                if (bandHi < q.min.y || bandLo > q.max.y) continue;
                 // A 7×7 grid spaced radius/3 apart; points outside the disc are skipped.
                 for (int a = -3; a <= 3; a++)
                     for (int b = -3; b <= 3; b++)
                     {
-                        var o = new Vector3(s.top.x + a / 3f * s.radius, withHi + 1f, s.top.z + b / 3f * s.radius);
+                        var o = new Vector3(s.top.x + a / 3f * s.radius, bandHi + 1f, s.top.z + b / 3f * s.radius);
                         if (new Vector2(o.x - s.top.x, o.z - s.top.z).magnitude > s.radius) continue;
                         // The ray starts 1 m above the band top and is just long enough to reach
-                        // the band bottom, so any hit at or above topLo means the terrain cuts the
+                        // the band bottom, so any hit at or above bandLo means the terrain cuts the
                         // island.
-                        if (col.Raycast(new Ray(o, Vector3.down), out var rh, withHi - topLo + 1f) && rh.point.y >= topLo) return true;
+                        if (col.Raycast(new Ray(o, Vector3.down), out var rh, bandHi - bandLo + 1f) && rh.point.y >= bandLo) return true;
                     }
             }
             return false;
@@ -1447,17 +1447,17 @@ public class World : MonoBehaviour
 
         yield return StartCoroutine(SpawnRopes());
 
-        var items = FindItemPrefabs();
+        var prefabByRole = FindItemPrefabs();
         int iOk = 0;
         foreach (var spec in plan.items)
         {
             string role = spec.role;
-            if (!items.TryGetValue(role, out var prefab))
+            if (!prefabByRole.TryGetValue(role, out var prefab))
             {
                 // A missing beehive is skipped. Any other missing role falls back to the rope
                 // prefab, or else to the first role that is not beehive.
-                string alt = role == "beehive" ? null : items.ContainsKey("rope") ? "rope" : items.Keys.FirstOrDefault(k => k != "beehive");
-                if (alt == null || !items.TryGetValue(alt, out prefab))
+                string alt = role == "beehive" ? null : prefabByRole.ContainsKey("rope") ? "rope" : prefabByRole.Keys.FirstOrDefault(k => k != "beehive");
+                if (alt == null || !prefabByRole.TryGetValue(alt, out prefab))
                 {
                     Log.Warn(Cat, $"没有 {role} 道具，跳过");
                     continue;
