@@ -138,20 +138,20 @@ namespace SkyfallIsles
                 Gpu = null;
             }
 
-            // ---- CPU 解压（切片 → 乘缩放 → half → na[]） ----
+            // ---- CPU 解压（切片 → 乘缩放 → half → pixels[]） ----
             var tex = new Texture3D(W, H, D, GraphicsFormat.R16G16B16A16_SFloat, TextureCreationFlags.DontInitializePixels | TextureCreationFlags.IgnoreMipmapLimit)
             {
                 name = "LightVolumeBakeTexture",
                 wrapMode = TextureWrapMode.Clamp,
                 filterMode = FilterMode.Bilinear
             };
-            // na is the texture's own pixel buffer, so writing into it fills the Texture3D's CPU
-            // copy; Apply is never called, so the volume is never uploaded whole.
-            var na = tex.GetPixelData<ushort>(0);
-            // bc6 is true when the first slice is not BC6H, and only then are RGB values
+            // pixels is the texture's own pixel buffer, so writing into it fills the Texture3D's
+            // CPU copy; Apply is never called, so the volume is never uploaded whole.
+            var pixels = tex.GetPixelData<ushort>(0);
+            // scaleRgb is true when the first slice is not BC6H, and only then are RGB values
             // multiplied by hdrDecompressScalar. The first slice's format decides this for every
             // layer.
-            bool bc6 = rgbSlices[0].format != TextureFormat.BC6H;
+            bool scaleRgb = rgbSlices[0].format != TextureFormat.BC6H;
             float scale = map.hdrDecompressScalar;
             int layerLen = W * H;
             for (int z = 0; z < D; z++)
@@ -165,15 +165,15 @@ namespace SkyfallIsles
                 for (int i = 0; i < layerLen; i++)
                 {
                     var c = rgb[i];
-                    if (bc6) { c.r *= scale; c.g *= scale; c.b *= scale; }
+                    if (scaleRgb) { c.r *= scale; c.g *= scale; c.b *= scale; }
                     int o = zo + i * 4;
-                    na[o] = (ushort)math.f32tof16(c.r);
-                    na[o + 1] = (ushort)math.f32tof16(c.g);
-                    na[o + 2] = (ushort)math.f32tof16(c.b);
-                    na[o + 3] = (ushort)math.f32tof16(alp[i].r);
+                    pixels[o] = (ushort)math.f32tof16(c.r);
+                    pixels[o + 1] = (ushort)math.f32tof16(c.g);
+                    pixels[o + 2] = (ushort)math.f32tof16(c.b);
+                    pixels[o + 3] = (ushort)math.f32tof16(alp[i].r);
                 }
             }
-            if (bc6) Log.Warn(Cat, "光照切片不是 BC6H 格式，按游戏的做法乘了 hdrDecompressScalar");
+            if (scaleRgb) Log.Warn(Cat, "光照切片不是 BC6H 格式，按游戏的做法乘了 hdrDecompressScalar");
             map.Uncompressed = tex;
 
             // ---- 显卡端贴图：同尺寸的 RGBA16F 3D RenderTexture ----

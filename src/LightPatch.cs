@@ -41,9 +41,9 @@ namespace SkyfallIsles
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 var data = fi?.GetValue(vol);
                 if (data == null) return null;
-                var up = data.GetType().GetProperty("Uncompressed",
+                var uncompressed = data.GetType().GetProperty("Uncompressed",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                return up?.GetValue(data) as Texture3D;
+                return uncompressed?.GetValue(data) as Texture3D;
             }
             catch { return null; }
         }
@@ -167,7 +167,7 @@ namespace SkyfallIsles
                 hi = Vector3Int.Min(hi, new Vector3Int(W - 1, H - 1, Dp - 1));
 
                  const float fade = 30f;                 // 离岛边多远以内要处理
-                 const float sunnerW = 0.55f;            // 岛下方最多压暗的比例
+                 const float maxShade = 0.55f;            // 岛下方最多压暗的比例
                  float nearR = 50f;                      // 出生点附近的水平半径
                  int checks = 0, writes = 0, litMinZ = int.MaxValue, litMaxZ = -1;
                  for (int iz = lo.z; iz <= hi.z; iz++)
@@ -209,7 +209,7 @@ namespace SkyfallIsles
                                 // radius 10, hd = 5 and depth 30: a = 1, b = 0.5, so the factor is
                                 // 1 − 0.55 × 0.5 = 0.725.
                                 float b = Mathf.InverseLerp(isl.radius * 3f + fade, 0f, depth);
-                                k *= 1f - sunnerW * a * b;
+                                k *= 1f - maxShade * a * b;
                             }
 
                             int i = (ix + W * (iy + H * iz)) * 4;
