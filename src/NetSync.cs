@@ -149,11 +149,11 @@ public class NetSync : MonoBehaviour
     /// <summary>读取本局地图属性。返回 false = 还没到位或场景对不上。</summary>
     public static bool TryReadLevel(string scene, out int seed, out GenSettings gen, out bool on, out string hostVersion)
     {
-        bool ok = false; int s = 0; GenSettings g = null; bool o = false; string v = null;
+        bool ok = false; seed = 0; gen = null; on = false; hostVersion = null;
         if (PhotonNetwork.InRoom)
         {
             var p = PhotonNetwork.CurrentRoom.CustomProperties;
-            v = p[KeyVersion] as string;
+            hostVersion = p[KeyVersion] as string;
             // The level counts as ready only when the scene matches and both seed and stamp are
             // ints. Otherwise seed is 0, gen is null and on is false, but hostVersion is still
             // filled in.
@@ -161,10 +161,9 @@ public class NetSync : MonoBehaviour
                 && p[KeySeed] is int iv
                 && p[KeyStamp] is int)   // stamp 必须到位
             {
-                ok = true; s = iv; o = p[KeyOn] is bool ob && ob; g = GenSettings.Parse(p[KeyCfg] as string);
+                ok = true; seed = iv; on = p[KeyOn] is bool ob && ob; gen = GenSettings.Parse(p[KeyCfg] as string);
             }
         }
-        seed = s; gen = g; on = o; hostVersion = v;
         return ok;
     }
 
@@ -180,15 +179,15 @@ public class NetSync : MonoBehaviour
             if (p.CustomProperties[KeyVersion] is not string v) missing.Add(p.NickName);
             else if (v != ThisVersion) diff.Add(p.NickName + "(" + v + ")");
         }
-        string w = "";
-        if (missing.Count > 0) w += $"没装 Skyfall Isles: {string.Join(", ", missing)}  ";
-        if (diff.Count > 0) w += $"版本不同: {string.Join(", ", diff)}（你是 {ThisVersion}）";
+        string warning = "";
+        if (missing.Count > 0) warning += $"没装 Skyfall Isles: {string.Join(", ", missing)}  ";
+        if (diff.Count > 0) warning += $"版本不同: {string.Join(", ", diff)}（你是 {ThisVersion}）";
         // Logs only when the warning changes. A room with no other players leaves it empty and
         // logs nothing.
-        if (w != VersionWarning)
+        if (warning != VersionWarning)
         {
-            VersionWarning = w;
-            if (w.Length > 0) Log.Warn("联机", $"版本检查: {w}");
+            VersionWarning = warning;
+            if (warning.Length > 0) Log.Warn("联机", $"版本检查: {warning}");
             else Log.Info("联机", $"版本检查: 房间里所有人都装了同一版本 ✓");
         }
     }
