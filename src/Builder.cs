@@ -200,7 +200,7 @@ namespace SkyfallIsles
         /// </summary>
         private void MakeKitMaterials()
         {
-            // ① 装饰目录
+            // 装饰目录
             var kits = _info.kits.Count > 0 ? _info.kits
                 : new List<BiomeKit> { new BiomeKit { name = "Shore", trees = _info.protoTrees, rocks = _info.protoRocks, bushes = _info.protoBushes } };
             // Non-first kits get an Fx.Tint result for their top only when the top material has
@@ -638,14 +638,14 @@ namespace SkyfallIsles
             float reach = _info.beachR + 10f + 16f;
             // Islands whose centre lies within the beach radius plus 26 m plus their own Reach of
             // the spawn centre count as reaching over the beach and are handed to MeshGen.Beach.
-            var bnds = _plan.islands.Where(o => o.kind != IslandKind.Shore
+            var overBeach = _plan.islands.Where(o => o.kind != IslandKind.Shore
                 && new Vector2(o.top.x - _info.spawnCenter.x, o.top.z - _info.spawnCenter.z).magnitude < reach + o.Reach).ToList();
             // The unraised mesh becomes both the collider and the height grid that BeachHeight
             // samples, so prop checks use the surface players stand on; only the drawn copy is
             // raised.
-            var mesh = MeshGen.Beach(_info, _plan.seaY, vtx, 0f, bnds); _beachMesh = mesh.vertices;
-            var vmesh = MeshGen.Beach(_info, _plan.seaY, vtx, 0.12f, bnds); // 显示用的网格抬高一点
-            if (bnds.Count > 0) Log.Info(Cat, $"海滩: 有 {bnds.Count} 个岛伸到复制的海滩上方，岛下面的沙地会压低，不会把岛埋住");
+            var mesh = MeshGen.Beach(_info, _plan.seaY, vtx, 0f, overBeach); _beachMesh = mesh.vertices;
+            var vmesh = MeshGen.Beach(_info, _plan.seaY, vtx, 0.12f, overBeach); // 显示用的网格抬高一点
+            if (overBeach.Count > 0) Log.Info(Cat, $"海滩: 有 {overBeach.Count} 个岛伸到复制的海滩上方，岛下面的沙地会压低，不会把岛埋住");
             AddMesh(root, vmesh, _top);
             var col = root.AddComponent<MeshCollider>();
             col.sharedMesh = mesh;
@@ -1000,8 +1000,8 @@ namespace SkyfallIsles
                     UnityEngine.Quaternion.Euler(_rng.R(-9f, 9f), _rng.R(0, 360), _rng.R(-9f, 9f)));
                 // Climbing a spire costs 1.4 times the stamina at 0.85 speed, on top of the slip
                 // material.
-                var ar = go.AddComponent<ClimbModifierSurface>();
-                ar.staminaUsageMultiplier = 1.4f; ar.speedMultiplier = 0.85f;
+                var surf = go.AddComponent<ClimbModifierSurface>();
+                surf.staminaUsageMultiplier = 1.4f; surf.speedMultiplier = 0.85f;
             }
         }
 
@@ -1077,12 +1077,12 @@ namespace SkyfallIsles
 
             // The behaviour gets the smoke system, a radius 0.6 m beyond the rock size, and a
             // drawn period and phase.
-            var fb2 = root.gameObject.AddComponent<SteamVent>();
-            fb2.smoke = ps;
-            fb2.radius = sz + 0.6f;
-            fb2.period = _rng.R(4f, 6.5f);        // 间歇喷发的周期和相位
-            fb2.phase = _rng.R(0f, 4f);
-            return fb2;
+            var vent = root.gameObject.AddComponent<SteamVent>();
+            vent.smoke = ps;
+            vent.radius = sz + 0.6f;
+            vent.period = _rng.R(4f, 6.5f);        // 间歇喷发的周期和相位
+            vent.phase = _rng.R(0f, 4f);
+            return vent;
         }
 
         /// <summary>喷气口：火山口石头 + 烟柱；有目标点的是弹射口。</summary>
@@ -1381,16 +1381,16 @@ namespace SkyfallIsles
             tm.id = t.id;
 
             // 压力板：贴岛面的浅金色圆盘，带碰撞
-            var pp0 = t.plate; if (RayTop(isl, t.plate, out var pphit)) pp0 = pphit.point;
+            var platePos = t.plate; if (RayTop(isl, t.plate, out var plateHit)) platePos = plateHit.point;
             // The plate sits 2 cm above the surface point to keep it clear of the ground faces.
-            var pad = NewGO("Plate", root.transform, pp0 + Vector3.up * 0.02f, Quaternion.identity);
-            AddMesh(pad, MeshGen.Cylinder(1.5f, 1.38f, 0.22f, 20, true), _gold);
+            var plate = NewGO("Plate", root.transform, platePos + Vector3.up * 0.02f, Quaternion.identity);
+            AddMesh(plate, MeshGen.Cylinder(1.5f, 1.38f, 0.22f, 20, true), _gold);
             // The plate collider is non-convex, built from a second cylinder mesh of the same
             // size.
-            var pm = pad.AddComponent<MeshCollider>(); pm.sharedMesh = MeshGen.Cylinder(1.5f, 1.38f, 0.22f, 20, true);
-            Stain(isl, pp0, Vector3.up, 2.4f, _stainGold, "神殿压力板");
+            var plateCol = plate.AddComponent<MeshCollider>(); plateCol.sharedMesh = MeshGen.Cylinder(1.5f, 1.38f, 0.22f, 20, true);
+            Stain(isl, platePos, Vector3.up, 2.4f, _stainGold, "神殿压力板");
             // TempleMachine gets the plate transform and its surface centre.
-            tm.plate = pad.transform; tm.plateCenter = pp0;
+            tm.plate = plate.transform; tm.plateCenter = platePos;
 
             // 石柱：高圆柱，初始沉在岛面下隐藏
             foreach (var c in t.pillars)
@@ -1414,7 +1414,7 @@ namespace SkyfallIsles
                 tm.pillars.Add(rb); tm.bases.Add(cPos); tm.heights.Add(h);
             }
             Temples[t.id] = tm;
-            Log.Info(Cat, $"神殿 #{t.id}: 压力板 {Log.V(pp0)}，石柱 {tm.pillars.Count} 根（最高 {t.pillars[t.pillars.Count-1].w:F0}m）");
+            Log.Info(Cat, $"神殿 #{t.id}: 压力板 {Log.V(platePos)}，石柱 {tm.pillars.Count} 根（最高 {t.pillars[t.pillars.Count-1].w:F0}m）");
         }
 
         /// <summary>旋风跳台：TornadoPad 机关 + 一圈小石头 + 旋风粒子。</summary>
@@ -1441,11 +1441,11 @@ namespace SkyfallIsles
                 // CheckColliders passes over them by name.
                 float a = i / 6f * Mathf.PI * 2 + _rng.R(-0.2f, 0.2f);
                 var q = p + new Vector3(Mathf.Sin(a), 0, Mathf.Cos(a)) * 2.8f;
-                if (!RayTop(isl, q, out var h2)) continue;
+                if (!RayTop(isl, q, out var stoneHit)) continue;
                 var proto = _info.protoRocks[_rng.I(0, _info.protoRocks.Count)];
                 var go = UnityEngine.Object.Instantiate(proto, root.transform, false);
                 go.SetActive(true);
-                go.transform.position = h2.point - Vector3.up * 0.1f;
+                go.transform.position = stoneHit.point - Vector3.up * 0.1f;
                 // 按模型自身尺寸缩放到差不多大小
                 const float padStoneH = 0.9f;
                 const float padStoneR = 0.3f;
@@ -1529,16 +1529,16 @@ namespace SkyfallIsles
                 // Arch or tower, chosen by one draw.
                 if (_rng.P(0.55f))
                 {
-                    // span and span2 serve as the two column heights and h as the distance between
-                    // the columns; rad is the column radius.
-                    float span = _rng.R(9f, 14f) * scale, rad = _rng.R(1.2f, 1.6f) * scale, h = _rng.R(7f, 10f) * scale;
+                    // tallHeight and shortHeight are the two column heights and gap the distance
+                    // between the columns; rad is the column radius.
+                    float tallHeight = _rng.R(9f, 14f) * scale, rad = _rng.R(1.2f, 1.6f) * scale, gap = _rng.R(7f, 10f) * scale;
                     var root = NewGO("SKI_BigArch", isl != null ? isl.visual : _root, p,
                         Quaternion.Euler(0, _rng.R(0, 360), 0));
-                    // The columns stand half of h to each side along the arch's right axis.
-                    var span1 = root.transform.right * (h * 0.5f);
-                    float span2 = span * _rng.R(0.75f, 1f);
+                    // The columns stand half of gap to each side along the arch's right axis.
+                    var halfGap = root.transform.right * (gap * 0.5f);
+                    float shortHeight = tallHeight * _rng.R(0.75f, 1f);
                     // 两根柱子: 一高一矮
-                    foreach (var (sp, H) in new[] { (span1, span), (-span1, span2) })
+                    foreach (var (sp, H) in new[] { (halfGap, tallHeight), (-halfGap, shortHeight) })
                     {
                         var col = NewGO("Column", root.transform, p + sp + Vector3.down * 0.5f,
                             Quaternion.Euler(_rng.R(-2f, 2f), _rng.R(0, 360), _rng.R(-2f, 2f)));
@@ -1552,17 +1552,18 @@ namespace SkyfallIsles
                         }
                     }
                     // 横梁: 两种情况，架在两根柱顶之间（门楣），或者掉在地上（瓦砾）
-                    var lintel = new Vector3(h + rad * 3, 1.4f * scale, rad * 2.2f);
+                    var lintel = new Vector3(gap + rad * 3, 1.4f * scale, rad * 2.2f);
                     bool fallen = _rng.P(0.35f);
                     // A fallen lintel lies beside the arch, tipped and turned; a standing one
-                    // rests on top of the lower column, sunk 0.6 m, and is rolled by (span -
-                    // span2) / h radians times 0.8 to follow the height difference: columns 12 m
-                    // and 9.6 m tall, 8 m apart, give 0.3 rad, about 13.8 degrees.
+                    // rests on top of the lower column, sunk 0.6 m, and is rolled by
+                    // (tallHeight - shortHeight) / gap radians times 0.8 to follow the height
+                    // difference: columns 12 m and 9.6 m tall, 8 m apart, give 0.3 rad, about 13.8
+                    // degrees.
                     var lin = NewGO("Lintel", root.transform,
                         fallen ? p + root.transform.forward * (rad * 3) + Vector3.up * (lintel.y * 0.5f - 0.2f)
-                               : p + Vector3.up * (Mathf.Min(span, span2) + lintel.y * 0.5f - 0.6f),
+                               : p + Vector3.up * (Mathf.Min(tallHeight, shortHeight) + lintel.y * 0.5f - 0.6f),
                         root.transform.rotation * Quaternion.Euler(fallen ? _rng.R(-6f, 6f) : 0,
-                            fallen ? _rng.R(-25f, 25f) : 0, fallen ? _rng.R(-8f, 8f) : (span - span2) / h * Mathf.Rad2Deg * 0.8f));
+                            fallen ? _rng.R(-25f, 25f) : 0, fallen ? _rng.R(-8f, 8f) : (tallHeight - shortHeight) / gap * Mathf.Rad2Deg * 0.8f));
                     AddMesh(lin, MeshGen.Box(lintel), _ruin);
                     if (solid) lin.AddComponent<BoxCollider>().size = lintel;
                 }
@@ -1592,13 +1593,13 @@ namespace SkyfallIsles
                         var rp = p + new Vector3(Mathf.Sin(a), 0, Mathf.Cos(a)) * _rng.R(rad + 1.5f, rad + 5f);
                         if (isl != null && RayTop(isl, rp, out var gh)) rp = gh.point;
                         else if (isl != null) continue;
-                        var sc2 = new Vector3(_rng.R(1.2f, 2.4f), _rng.R(0.8f, 1.4f), _rng.R(1.2f, 2.4f)) * scale;
+                        var chunkSize = new Vector3(_rng.R(1.2f, 2.4f), _rng.R(0.8f, 1.4f), _rng.R(1.2f, 2.4f)) * scale;
                         // Chunks are parented to the tower's parent, not the tower, so they do not
                         // inherit its tilt.
-                        var ch = NewGO("Chunk", main.transform.parent, rp + Vector3.up * (sc2.y * 0.4f),
+                        var chunk = NewGO("Chunk", main.transform.parent, rp + Vector3.up * (chunkSize.y * 0.4f),
                             Quaternion.Euler(_rng.R(-20f, 20f), _rng.R(0, 360), _rng.R(-20f, 20f)));
-                        AddMesh(ch, MeshGen.Box(sc2), _ruin);
-                        if (solid) ch.AddComponent<BoxCollider>().size = sc2;
+                        AddMesh(chunk, MeshGen.Box(chunkSize), _ruin);
+                        if (solid) chunk.AddComponent<BoxCollider>().size = chunkSize;
                     }
                 }
                 // Recorded so later ruins, landmarks and props keep clear; on a giant the circle
@@ -2254,19 +2255,19 @@ namespace SkyfallIsles
                 // Fungus offsets stay within 0.6 of the patch size along those two axes, pushed
                 // out by a quarter of their radius.
                 var off = go.transform.right * _rng.R(-p.size, p.size) * 0.6f + go.transform.up * _rng.R(-p.size, p.size) * 0.6f;
-                var go2 = NewGO("Fungus", go.transform, hit.point + off + hit.normal * r * 0.25f,
+                var fungus = NewGO("Fungus", go.transform, hit.point + off + hit.normal * r * 0.25f,
                     Quaternion.LookRotation(hit.normal));
                 // Squashed to half along the wall normal.
-                go2.transform.localScale = new Vector3(1, 1, 0.5f);
-                AddMesh(go2, MeshGen.Blob(r, _rng.Int(), 0.3f, 1f), _poison);
-                go2.AddComponent<SphereCollider>().radius = r * 0.9f;
+                fungus.transform.localScale = new Vector3(1, 1, 0.5f);
+                AddMesh(fungus, MeshGen.Blob(r, _rng.Int(), 0.3f, 1f), _poison);
+                fungus.AddComponent<SphereCollider>().radius = r * 0.9f;
                 // 攀爬和碰到都会中毒
-                var ar = go2.AddComponent<ClimbModifierSurface>();
+                var surf = fungus.AddComponent<ClimbModifierSurface>();
                 // Climbing applies 0.03 poison with a 0.6 s cooldown; a collision applies 0.035
                 // with status type poison and a 1 s cooldown.
-                ar.applyStatus = true; ar.statusType = CharacterAfflictions.STATUSTYPE.Poison; ar.statusAmount = 0.03f;
-                ar.statusCooldown = 0.6f;
-                var cm = go2.AddComponent<CollisionModifier>();
+                surf.applyStatus = true; surf.statusType = CharacterAfflictions.STATUSTYPE.Poison; surf.statusAmount = 0.03f;
+                surf.statusCooldown = 0.6f;
+                var cm = fungus.AddComponent<CollisionModifier>();
                 cm.applyEffects = true; cm.statusType = CharacterAfflictions.STATUSTYPE.Poison;
                 cm.damage = 0.035f; cm.knockback = 0; cm.cooldown = 1f;
             }
@@ -2367,16 +2368,16 @@ namespace SkyfallIsles
             }
 
             // 护栏两侧
-            var step = Vector3.Cross(Vector3.up, along).normalized * (b.width * 0.5f);
+            var sideOffset = Vector3.Cross(Vector3.up, along).normalized * (b.width * 0.5f);
             // Rails run the full length at 0.8 m height on both sides, on layer 0 with no
             // collider; the posts at both ends have no collider either.
             var railMesh = MeshGen.Box(new Vector3(0.06f, 0.06f, len));
             foreach (float sd in new[] { -1f, 1f })
             {
-                AddMesh(NewGO("Rail", root.transform, mid + step * sd + Vector3.up * 0.8f,
+                AddMesh(NewGO("Rail", root.transform, mid + sideOffset * sd + Vector3.up * 0.8f,
                     Quaternion.LookRotation(axis.normalized), 0), railMesh, _wood);
                 foreach (var e in new[] { b.a, b.b })
-                    AddMesh(NewGO("Post", root.transform, e + step * sd + Vector3.down * 0.3f, Quaternion.identity),
+                    AddMesh(NewGO("Post", root.transform, e + sideOffset * sd + Vector3.down * 0.3f, Quaternion.identity),
                         MeshGen.Cylinder(0.09f, 0.08f, 1.2f, 6, true), _wood);
             }
             Bridges[b.id] = br;
@@ -2388,8 +2389,9 @@ namespace SkyfallIsles
         {
             // Walks every active mesh renderer under the level root; disabled renderers, models
             // under 0.8 m, and any with an ancestor name containing a hideSet word
-            // (case-insensitive substring) are skipped. bad counts what remained to be checked.
-            int bad = 0, fixd = 0;
+            // (case-insensitive substring) are skipped. checkedCount counts what remained to be
+            // checked.
+            int checkedCount = 0, addedCount = 0;
             var hideSet = new[] { "Underside", "Cloud", "Stain", "Waterfall", "Swirl", "SKI_Giant",
                                   "SKI_BigArch", "SKI_BigTower", "Chunk", "TempleColumn", "WindBreak",
                                   "SKI_PadStone", "SKI_Bush", "SKI_Tree", "Thorn", "Spore", "Spider",
@@ -2407,7 +2409,7 @@ namespace SkyfallIsles
                 for (var t = mr.transform; t != null && t != _root && !intentional; t = t.parent)
                     foreach (var h in hideSet) if (t.name.IndexOf(h, StringComparison.OrdinalIgnoreCase) >= 0) { intentional = true; break; }
                 if (intentional) continue;
-                bad++;
+                checkedCount++;
                 // 整座岛的视觉模型的碰撞体挂在父对象上，看自己挂的那个会误判为缺
                 bool covered = false;
                 // An island body counts as covered by its root collider when the renderer sits on
@@ -2433,11 +2435,11 @@ namespace SkyfallIsles
                 // to the terrain layer.
                 AddShapeCollider(mf);
                 mr.gameObject.layer = _layer;
-                fixd++;
+                addedCount++;
                 // Only the first 40 added colliders are logged one by one.
-                if (fixd <= 40) Log.Info(Cat, $"补碰撞: {SceneScan.Path(mr.transform)} 尺寸 {Log.V(b.size)}");
+                if (addedCount <= 40) Log.Info(Cat, $"补碰撞: {SceneScan.Path(mr.transform)} 尺寸 {Log.V(b.size)}");
             }
-            Log.Info(Cat, $"碰撞检查: 检查了 {bad} 个模型，补了 {fixd} 个没有碰撞的");
+            Log.Info(Cat, $"碰撞检查: 检查了 {checkedCount} 个模型，补了 {addedCount} 个没有碰撞的");
         }
 
         /// <summary>代替游戏自带 Rope 物理藤的石梁。</summary>
@@ -2510,9 +2512,9 @@ namespace SkyfallIsles
             // hanging tapers when the kit has roots, and 2 lumps.
             float sc = Mathf.Clamp(R / 10f, 0.35f, giant ? 6f : 3.2f);
             int roots = Mathf.Clamp(Mathf.RoundToInt(R * (giant ? 0.35f : 0.75f)), 1, giant ? 30 : 24);
-            int vineCount = km.kit.roots ? Mathf.Clamp(Mathf.RoundToInt(R * (giant ? 0.3f : 0.6f)), 0, giant ? 26 : 18) : 0;
+            int stalactiteCount = km.kit.roots ? Mathf.Clamp(Mathf.RoundToInt(R * (giant ? 0.3f : 0.6f)), 0, giant ? 26 : 18) : 0;
             // Drifting and shaky islands get no lumps; islands under 5 m get at most one.
-            int stalactites = s.drift || s.shaky ? 0
+            int lumpCount = s.drift || s.shaky ? 0
                 : R >= 5f ? Mathf.Clamp(Mathf.RoundToInt(R * 0.18f), 1, giant ? 10 : 8)
                 : rng.P(0.4f) ? 1 : 0;
 
@@ -2548,7 +2550,7 @@ namespace SkyfallIsles
             }
 
             // 钟乳石: 一节节往下收细的管体
-            for (int i = 0; i < vineCount; i++)
+            for (int i = 0; i < stalactiteCount; i++)
             {
                 if (!RayUnder(0.55f, 0.97f, out var hit)) continue;
                 // Each hanging taper is split into seg segments that bend by a shared lean plus
@@ -2562,21 +2564,21 @@ namespace SkyfallIsles
                 var lean = new Vector3(rng.R(-0.5f, 0.5f), 0f, rng.R(-0.5f, 0.5f));
                 for (int k = 0; k < seg; k++)
                 {
-                    var d2 = (Vector3.down + lean * 0.6f + new Vector3(rng.R(-0.35f, 0.35f), 0, rng.R(-0.35f, 0.35f))).normalized;
-                    var b2 = a + d2 * (len / seg);
+                    var segDir = (Vector3.down + lean * 0.6f + new Vector3(rng.R(-0.35f, 0.35f), 0, rng.R(-0.35f, 0.35f))).normalized;
+                    var segEnd = a + segDir * (len / seg);
                     float ra = r0 * (1 - (float)k / seg);
                     // Submesh 1, so these take the kit's root material.
-                    parts.Tube(a, b2, ra, r0 * (1 - (float)(k + 1) / seg) + 0.01f, 5, 1);
+                    parts.Tube(a, segEnd, ra, r0 * (1 - (float)(k + 1) / seg) + 0.01f, 5, 1);
                     if (k == 1 && rng.P(0.5f))
                         parts.Tube(a, a + new Vector3(rng.R(-1f, 1f), -0.6f, rng.R(-1f, 1f)).normalized * len * 0.35f,
                                       ra * 0.6f, 0.01f, 4, 1);
-                    a = b2;
+                    a = segEnd;
                 }
                 made++;
             }
 
             // 碎石
-            for (int i = 0; i < stalactites; i++)
+            for (int i = 0; i < lumpCount; i++)
             {
                 float ang = rng.R(0, Mathf.PI * 2);
                 // Lumps float just outside the island, 1 to 1.5 radii plus 1.5 m from the centre
@@ -2591,24 +2593,24 @@ namespace SkyfallIsles
             // Nothing made means no object; the temporary collider is still removed in finally.
             if (made == 0) return;
 
-            var mm = parts.Build("SKI_Underside_" + s.id);
-            if (mm == null) return;
-            var mp = new GameObject("SKI_Underside");
-            mp.layer = 0;                                    // 垂根/钟乳石/碎石 =视觉 layer 0（默认层）
-            mp.transform.SetParent(parent, false);
-            mp.transform.localPosition = Vector3.zero;
-            mp.transform.localRotation = Quaternion.identity;
-            mp.transform.localScale = Vector3.one;
-            mp.AddComponent<MeshFilter>().sharedMesh = mm;
-            var mrd = mp.AddComponent<MeshRenderer>();
+            var mesh = parts.Build("SKI_Underside_" + s.id);
+            if (mesh == null) return;
+            var underside = new GameObject("SKI_Underside");
+            underside.layer = 0;                             // 垂根/钟乳石/碎石 =视觉 layer 0（默认层）
+            underside.transform.SetParent(parent, false);
+            underside.transform.localPosition = Vector3.zero;
+            underside.transform.localRotation = Quaternion.identity;
+            underside.transform.localScale = Vector3.one;
+            underside.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var mrd = underside.AddComponent<MeshRenderer>();
             mrd.sharedMaterials = new[] { km.rock, km.root ?? km.rock };
             mrd.shadowCastingMode = ShadowCastingMode.Off;   // 岛底悬挂物不投影到下层岛面上
             // Non-giant undersides switch to the terrain layer and get a non-convex collider from
             // the same mesh, so they are solid.
             if (!giant)        // 巨岛的岛底不带碰撞
             {
-                mp.layer = _layer;                           // 岛底带碰撞，用地形层
-                mp.AddComponent<MeshCollider>().sharedMesh = mm;
+                underside.layer = _layer;                    // 岛底带碰撞，用地形层
+                underside.AddComponent<MeshCollider>().sharedMesh = mesh;
                 undersideSolid++;
             }
             undersideParts += made;
@@ -2941,10 +2943,9 @@ namespace SkyfallIsles
                 var axis = b - a;
                 if (axis.sqrMagnitude < 1e-4f) return;
                 var f = axis.normalized;
-                var d0 = f;
                 // Any vector not parallel to the axis gives a ring basis; right is used when the
                 // axis is near vertical.
-                var right = Vector3.Cross(d0, Mathf.Abs(d0.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
+                var right = Vector3.Cross(f, Mathf.Abs(f.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
                 var up = Vector3.Cross(f, right);
                 int start = v.Count;
                 // sides + 1 vertex pairs, the last repeating the first position so the seam gets
@@ -2972,33 +2973,33 @@ namespace SkyfallIsles
             /// <summary>world 空间的凹凸石块。</summary>
             public void Lump(Vector3 c, float r, Rng rng, int sub)
             {
-                // A sphere of 4 latitude bands and 6 longitude slices; s1 and s2 set the bump
-                // phase and vert1 squashes it vertically.
-                int la = 4, lb = 6;
-                int vert = v.Count;
-                float s1 = rng.R(0f, 6.3f), s2 = rng.R(0f, 6.3f), vert1 = rng.R(0.6f, 1f);
-                for (int y = 0; y <= la; y++)
+                // A sphere of 4 latitude bands and 6 longitude slices; phaseX and phaseZ set the
+                // bump phase and squashY squashes it vertically.
+                int bands = 4, slices = 6;
+                int start = v.Count;
+                float phaseX = rng.R(0f, 6.3f), phaseZ = rng.R(0f, 6.3f), squashY = rng.R(0.6f, 1f);
+                for (int y = 0; y <= bands; y++)
                 {
-                    float a = (float)y / la * Mathf.PI;
-                    for (int x = 0; x <= lb; x++)
+                    float a = (float)y / bands * Mathf.PI;
+                    for (int x = 0; x <= slices; x++)
                     {
-                        float b = (float)x / lb * Mathf.PI * 2;
+                        float b = (float)x / slices * Mathf.PI * 2;
                         var dir = new Vector3(Mathf.Sin(a) * Mathf.Sin(b), Mathf.Cos(a), Mathf.Sin(a) * Mathf.Cos(b));
                         // The bump changes the radius by up to 25 percent.
-                        float bump = 1f + 0.25f * Mathf.Sin(dir.x * 3.1f + s1) * Mathf.Sin(dir.z * 2.7f + s2);
+                        float bump = 1f + 0.25f * Mathf.Sin(dir.x * 3.1f + phaseX) * Mathf.Sin(dir.z * 2.7f + phaseZ);
                         var p = dir * r * bump;
-                        p.y *= vert1;
-                        P(c + p, new Vector2((float)x / lb, (float)y / la));
+                        p.y *= squashY;
+                        P(c + p, new Vector2((float)x / slices, (float)y / bands));
                     }
                 }
                 var t = tri[sub];
-                int row = lb + 1;
-                for (int y = 0; y < la; y++)
-                    for (int x = 0; x < lb; x++)
+                int row = slices + 1;
+                for (int y = 0; y < bands; y++)
+                    for (int x = 0; x < slices; x++)
                     {
-                        // Rows have lb + 1 vertices, so q is the same column one latitude band
+                        // Rows have slices + 1 vertices, so q is the same column one latitude band
                         // further on.
-                        int p = vert + y * row + x, q = vert + (y + 1) * row + x;
+                        int p = start + y * row + x, q = start + (y + 1) * row + x;
                         t.Add(p); t.Add(q + 1); t.Add(p + 1);
                         t.Add(p); t.Add(q); t.Add(q + 1);
                     }
