@@ -247,10 +247,10 @@ internal static class SceneScan
             // through Collider.Raycast on each one, so no other object in the scene can block a
             // sample.
             List<Collider> cols = [];
-            Transform g = info.segment.transform.Find("Ground");
-            if (g != null)
+            Transform ground = info.segment.transform.Find("Ground");
+            if (ground != null)
             {
-                cols.AddRange(g.GetComponentsInChildren<Collider>(true).Where(c => c.enabled && !c.isTrigger));
+                cols.AddRange(ground.GetComponentsInChildren<Collider>(true).Where(c => c.enabled && !c.isTrigger));
             }
             if (cols.Count == 0)
             {
@@ -813,7 +813,7 @@ internal static class SceneScan
     public static readonly SortedSet<string> PickableSkipped = new(StringComparer.Ordinal);
 
     /// <summary>每个分段里可用的碰撞体和它们的世界包围盒，借碰撞体时缓存。</summary>
-    private static readonly Dictionary<Transform, List<(Collider c, Bounds local)>> _segColliders = new();
+    private static readonly Dictionary<Transform, List<(Collider c, Bounds world)>> _segColliders = new();
 
     // 复制出来的碰撞体放到这一层（地形层）
     public static int CloneLayer = -1;
@@ -1118,7 +1118,7 @@ internal static class SceneScan
     private static bool HasRealCollision(GameObject go, Bounds vis)
     {
         // Needs one enabled solid collider between 35% and 180% + 2 m of the visual diagonal. For
-        // a 10 m model that is 3.5 m to 20 m; only the four shapes TryLocalBounds reads can pass.
+        // a 10 m model that is 3.5 m to 20 m; only the four shapes TryWorldBounds reads can pass.
         float need = vis.size.magnitude * 0.35f;
         foreach (Collider c in go.GetComponentsInChildren<Collider>(true))
         {
@@ -1126,7 +1126,7 @@ internal static class SceneScan
             {
                 continue;
             }
-            if (TryLocalBounds(c, out Bounds cb) && cb.size.magnitude >= need && cb.size.magnitude <= vis.size.magnitude * 1.8f + 2f)
+            if (TryWorldBounds(c, out Bounds cb) && cb.size.magnitude >= need && cb.size.magnitude <= vis.size.magnitude * 1.8f + 2f)
             {
                 return true;
             }
@@ -1276,8 +1276,8 @@ internal static class SceneScan
     {
         // The shore kit shares the same list objects as info.protoTrees/Rocks/Bushes, so it always
         // mirrors the shore templates.
-        BiomeKit def = new() { name = "Shore", trees = info.protoTrees, rocks = info.protoRocks, bushes = info.protoBushes };
-        info.kits.Add(def);
+        BiomeKit shore = new() { name = "Shore", trees = info.protoTrees, rocks = info.protoRocks, bushes = info.protoBushes };
+        info.kits.Add(shore);
 
         MapHandler.MapSegment[] segs = info.map.segments;
         HashSet<string> seen = [];
@@ -1643,12 +1643,12 @@ internal static class SceneScan
         }
         // Segment colliders and their shape bounds are gathered once per segment per Run and
         // reused for every clone from that segment.
-        if (!_segColliders.TryGetValue(segment, out List<(Collider c, Bounds local)> list))
+        if (!_segColliders.TryGetValue(segment, out List<(Collider c, Bounds world)> list))
         {
             list = [];
             foreach (Collider c in segment.GetComponentsInChildren<Collider>(true))
             {
-                if (c == null || !c.enabled || c.isTrigger || !TryLocalBounds(c, out Bounds b))
+                if (c == null || !c.enabled || c.isTrigger || !TryWorldBounds(c, out Bounds b))
                 {
                     continue;
                 }
@@ -1977,11 +1977,11 @@ internal static class SceneScan
     {
         // Counts every clone passed through here, prototypes and mushroom or spider models alike.
         CloneStats[3]++; // 复制的装饰物个数，日志用
-        Bounds child = MeshBounds(clone);
-        Bounds limit = child;
+        Bounds visual = MeshBounds(clone);
+        Bounds limit = visual;
         // Each axis grows by 1.5 m plus 10% of its size. A 10×4×10 mesh gets a limit of
         // 12.5×5.9×12.5.
-        limit.Expand(new Vector3(1.5f, 1.5f, 1.5f) + child.size * 0.1f);
+        limit.Expand(new Vector3(1.5f, 1.5f, 1.5f) + visual.size * 0.1f);
         Collider[] cols = clone.GetComponentsInChildren<Collider>(true);
         foreach (Collider col in cols)
         {
@@ -1999,7 +1999,7 @@ internal static class SceneScan
             }
             // Colliders on bounce objects keep any size; others whose shape bounds reach outside
             // the limit box are removed as invisible walls.
-            if (col.GetComponent<CollisionModifier>() == null && TryLocalBounds(col, out Bounds cb) && (!limit.Contains(cb.min) || !limit.Contains(cb.max)))
+            if (col.GetComponent<CollisionModifier>() == null && TryWorldBounds(col, out Bounds cb) && (!limit.Contains(cb.min) || !limit.Contains(cb.max)))
             {
                 UnityEngine.Object.DestroyImmediate(col);
                 CloneStats[2]++;
@@ -2016,7 +2016,7 @@ internal static class SceneScan
     }
 
     /// <summary>按碰撞体自己的形状参数算世界空间包围盒（不管有没有启用）：Box、Sphere、Capsule、Mesh 四种。</summary>
-    private static bool TryLocalBounds(Collider col, out Bounds b)
+    private static bool TryWorldBounds(Collider col, out Bounds b)
     {
         // Builds world bounds from the collider's own shape fields, so it works on disabled
         // colliders and in prefabs too.
@@ -2139,7 +2139,7 @@ internal static class SceneScan
         Dictionary<Transform, bool> decided = [];
         // Returns true to keep. Each cluster root is decided once and cached, so every renderer
         // and collider of a cluster gets the same answer.
-        bool Blocked(Transform root)
+        bool KeepCluster(Transform root)
         {
             if (decided.TryGetValue(root, out bool v))
             {
@@ -2186,7 +2186,7 @@ internal static class SceneScan
             // Renderers that were already off are left alone and not recorded, so info.hidden
             // lists only what this call switched off.
             if (!r.enabled) continue;
-            if (Blocked(Cluster(r.transform))) { rKeep++; continue; }
+            if (KeepCluster(Cluster(r.transform))) { rKeep++; continue; }
             r.enabled = false;
             rHidden++;
             info.hidden.Add(r);
@@ -2196,7 +2196,7 @@ internal static class SceneScan
             if (!c.enabled) continue;
             // Colliders are tested for water by name only, not against info.water.
             if (NameIsWater(c.transform)) { cKeep++; continue; }
-            if (Blocked(Cluster(c.transform))) { cKeep++; continue; }
+            if (KeepCluster(Cluster(c.transform))) { cKeep++; continue; }
             c.enabled = false;
             cHidden++;
             info.hidden.Add(c);
@@ -2218,7 +2218,7 @@ internal static class SceneScan
         Log.Info(Cat, $"隐藏原版第一关: 渲染器 隐藏 {rHidden} / 保留 {rKeep}，碰撞体 隐藏 {cHidden} / 保留 {cKeep}，音源 {asHidden}，刷新点/物品/藤蔓 停用 {gHidden}（海滩保留半径 {keepRadius}m）");
 
         // 营火区
-        int dR = 0, dC = 0, dKeep = 0, dGo = 0;
+        int campRHidden = 0, campCHidden = 0, campRKeep = 0, campGHidden = 0;
         // The camp area is judged separately, against the campfire position and throneRadius.
         Transform campTf = info.campfire.transform;
         Transform campRootT = info.campRoot.transform;
@@ -2276,11 +2276,11 @@ internal static class SceneScan
                 continue;
             if (InCamp(r.transform))
             {
-                dKeep++;
+                campRKeep++;
                 continue;
             }
             r.enabled = false;
-            dR++;
+            campRHidden++;
             info.campHidden.Add(r);
         }
         foreach (Collider c in info.campRoot.GetComponentsInChildren<Collider>(true))
@@ -2288,12 +2288,12 @@ internal static class SceneScan
             if (!c.enabled || InCamp(c.transform))
                 continue;
             c.enabled = false;
-            dC++;
+            campCHidden++;
         }
         // Camp gameplay objects under the campfire or near it by position stay active; the rest
         // are deactivated.
-        dGo = DeactivateGameplay(info.campRoot.transform, t => t.IsChildOf(campTf) || KeepSpotCamp(new Bounds(t.position, Vector3.one)));
-        Log.Info(Cat, $"营火区: 保留 {dKeep} 个渲染器，隐藏渲染器 {dR}、碰撞体 {dC}、刷新点 {dGo}（王座岛半径 {throneRadius}m）");
+        campGHidden = DeactivateGameplay(info.campRoot.transform, t => t.IsChildOf(campTf) || KeepSpotCamp(new Bounds(t.position, Vector3.one)));
+        Log.Info(Cat, $"营火区: 保留 {campRKeep} 个渲染器，隐藏渲染器 {campRHidden}、碰撞体 {campCHidden}、刷新点 {campGHidden}（王座岛半径 {throneRadius}m）");
     }
 
     /// <summary>
