@@ -96,12 +96,12 @@ public class SkyBridge : MonoBehaviour
                     // Each plank starts 0.06 s after the previous one and loses its collider 0.35
                     // s after starting; e.g. plank 5 begins at 0.30 s and stops being solid at
                     // 0.65 s.
-                    float local = i * 0.06f;          // 一块接一块依次塌
-                    if (_t < local) continue;
+                    float startDelay = i * 0.06f;          // 一块接一块依次塌
+                    if (_t < startDelay) continue;
                     _vel[i] += 9.81f * Time.deltaTime;
                     planks[i].localPosition += Vector3.down * _vel[i] * Time.deltaTime;
                     planks[i].localRotation *= Quaternion.Euler(60f * Time.deltaTime * (i % 2 == 0 ? 1 : -1), 0f, 40f * Time.deltaTime);
-                    if (_t - local > 0.35f)
+                    if (_t - startDelay > 0.35f)
                     {
                         Collider c = planks[i].GetComponent<Collider>();
                         if (c != null) c.enabled = false;

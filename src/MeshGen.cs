@@ -91,7 +91,7 @@ internal static class MeshGen
             float amt = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(s.flat / R, 1f, rn));
             return s.bump * wob * amt;
         }
-        void Tri(int i0, int i1, int i2, bool desat)
+        void Tri(int i0, int i1, int i2, bool topBand)
         {
             // The cross product follows the vertex order given, so callers must pass triangles in
             // the winding used below or the slope test reads a flipped normal.
@@ -99,7 +99,7 @@ internal static class MeshGen
             // The normal is turned by rot before the test, so standability is judged in the
             // island's placed orientation; degenerate (near zero-area) triangles always fall to
             // the body submesh.
-            if (n.sqrMagnitude > 1e-8f && (rot * n.normalized).y > StandableNormalY) { if (desat) { top.Add(i0); top.Add(i1); top.Add(i2); shoulderFaces++; } else { dark.Add(i0); dark.Add(i1); dark.Add(i2); darkFaces++; } }
+            if (n.sqrMagnitude > 1e-8f && (rot * n.normalized).y > StandableNormalY) { if (topBand) { top.Add(i0); top.Add(i1); top.Add(i2); shoulderFaces++; } else { dark.Add(i0); dark.Add(i1); dark.Add(i2); darkFaces++; } }
             else { body.Add(i0); body.Add(i1); body.Add(i2); }
         }
         // Each ring stores grid+1 vertices: the last repeats angle 2π so texture U can run to the

@@ -472,12 +472,12 @@ public abstract class Mob : MonoBehaviour
             transform.position = Vector3.Lerp(transform.position, _netPos, 1f - Mathf.Exp(-10f * Time.deltaTime));
             transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0, _netYaw, 0), 1f - Mathf.Exp(-10f * Time.deltaTime));
         }
-        string a = AnimName(animState, out bool loop);
+        string clip = AnimName(animState, out bool loop);
         bool restart = animState != _lastAnim;
         _lastAnim = animState;
         // A one-shot animation restarts only when the state changes. While frozen, the animation
         // is played at speed 0.
-        if (body != null && a != null) body.Play(a, loop, Time.time < freezeUntil ? 0f : 1f, restart && !loop);
+        if (body != null && clip != null) body.Play(clip, loop, Time.time < freezeUntil ? 0f : 1f, restart && !loop);
     }
 
     public void NetState(Vector3 p, float yaw, int anim, bool act)

@@ -162,12 +162,12 @@ namespace SkyfallIsles
             foreach (var f in info.segment.GetComponentsInChildren<FakeItem>(true))
             {
                 Transform t = f.transform;
-                bool inPaths = false;
+                bool underTaken = false;
                 // Walks from the pickup up to the segment; any collected ancestor means the pickup
                 // already moves with that root.
                 for (Transform u = t; u != null && u != segT; u = u.parent)
-                    if (taken.Contains(u.gameObject)) { inPaths = true; break; }
-                if (inPaths)
+                    if (taken.Contains(u.gameObject)) { underTaken = true; break; }
+                if (underTaken)
                     continue;
                 Vector3 p = t.position;
                 // Same keep-area test as for the spawners above.

@@ -155,14 +155,14 @@ public class SkeletonArcher : Mob
 
     Character FindTarget()
     {
-        // bd starts at Range, so only visible players closer than 36 m qualify. When two are
+        // bestDist starts at Range, so only visible players closer than 36 m qualify. When two are
         // equally close, the earlier one in the list wins. The result is null when nobody
         // qualifies.
-        Character best = null; float bd = Range;
+        Character best = null; float bestDist = Range;
         foreach (var p in MobManager.Players())
         {
             float d = Vector3.Distance(p.Center, Eye);
-            if (d < bd && Visible(p)) { bd = d; best = p; }
+            if (d < bestDist && Visible(p)) { bestDist = d; best = p; }
         }
         return best;
     }
@@ -176,17 +176,17 @@ public class SkeletonArcher : Mob
         Vector3 rel = lead - from;
         // 按箭的重力算出低弧线的仰角
         Vector3 flatR = new Vector3(rel.x, 0f, rel.z);
-        float r = flatR.magnitude, dy = rel.y, h = spd * spd;
+        float r = flatR.magnitude, dy = rel.y, speedSq = spd * spd;
         // This is the discriminant of the low-arc launch-angle solution for speed² = 676 and g =
         // 9.81. Example: r = 20 m and dy = 0 give disc ≈ 418482, sqrt ≈ 646.9, and tan θ ≈ 29.1 /
         // 196.2, so θ ≈ 8.5°.
-        float disc = h * h - 9.81f * (9.81f * r * r + 2f * dy * h);
-        float off = disc >= 0f
-            ? Mathf.Atan((h - Mathf.Sqrt(disc)) / (9.81f * Mathf.Max(0.1f, r)))
+        float disc = speedSq * speedSq - 9.81f * (9.81f * r * r + 2f * dy * speedSq);
+        float pitch = disc >= 0f
+            ? Mathf.Atan((speedSq - Mathf.Sqrt(disc)) / (9.81f * Mathf.Max(0.1f, r)))
             : Mathf.Atan2(dy, r) + 0.1f; // 打不到就直接枪指过去
         // Speed stays exactly 26, split between the horizontal direction and the vertical by the
         // chosen angle.
-        Vector3 v = flatR.normalized * Mathf.Cos(off) * spd + Vector3.up * Mathf.Sin(off) * spd;
+        Vector3 v = flatR.normalized * Mathf.Cos(pitch) * spd + Vector3.up * Mathf.Sin(pitch) * spd;
         MobManager.SendAct(id, MobManager.ActArrow, from, v);
     }
 
@@ -318,7 +318,7 @@ public class Arrow : MonoBehaviour
     /// </summary>
     static Material _shaft, _head;
     Vector3 _v; float _life; bool _stuck, _hitDone;
-    int _from;
+    int _shooterId;
 
     public static void Fire(Vector3 from, Vector3 vel, int mobId)
     {
@@ -330,7 +330,7 @@ public class Arrow : MonoBehaviour
         Part(go.transform, new(0.11f, 0.11f, 0.16f), new(0, 0, 0.48f), _head);      // 箭头
         Part(go.transform, new(0.18f, 0.02f, 0.14f), new(0, 0, -0.4f), _head);      // 羽毛尾
         var arr = go.AddComponent<Arrow>();
-        arr._v = vel; arr._from = mobId;
+        arr._v = vel; arr._shooterId = mobId;
     }
 
     static void Part(Transform parent, Vector3 size, Vector3 at, Material m)
@@ -374,7 +374,7 @@ public class Arrow : MonoBehaviour
                     lc.UseStamina(lc.data.isClimbing ? 0.3f : 0.08f); // 爬墙中箭：掉体力
                     lc.AddForce(_v.normalized * 35f, 1f, 1f);
                     if (GamefeelHandler.instance != null) GamefeelHandler.instance.AddPerlinShake(6f, 0.25f, 15f);
-                    Log.Info("怪物", $"被骷髅 #{_from} 的箭射中{(lc.data.isClimbing ? "（正在爬，掉了很多体力）" : "")}");
+                    Log.Info("怪物", $"被骷髅 #{_shooterId} 的箭射中{(lc.data.isClimbing ? "（正在爬，掉了很多体力）" : "")}");
                 }
                 catch (System.Exception e) { Log.Warn("怪物", "中箭效果失败: " + e.Message); }
                 Destroy(gameObject); return;

@@ -1,8 +1,8 @@
 /*
  * Runs a temple whose pressure plate raises pillars. Each client reports its own grounded
  * character on the plate through NetSync, and OnNetHold records each report as a hold time.
- * FixedUpdate turns the recent holds into a shared progress _k and moves the pillar rigidbodies
- * from it.
+ * FixedUpdate turns the recent holds into a shared _progress and moves the pillar rigidbodies from
+ * it.
  */
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -23,7 +23,7 @@ namespace SkyfallIsles
         public Transform plate;
         public Vector3 plateCenter;
         public float plateRadius = 1.6f, riseTime = 6f, sinkTime = 25f;
-        float _k;
+        float _progress;
         float _lastHeld = -99f;
         float _nextSend;
 
@@ -60,18 +60,18 @@ namespace SkyfallIsles
 
         void FixedUpdate()
         {
-            float before = _k;
+            float before = _progress;
             // Progress fills in riseTime seconds while held and drains over sinkTime, which is 6 s
             // up and 25 s down with the defaults.
-            _k = Mathf.Clamp01(_k + (Held ? Time.fixedDeltaTime / riseTime : -Time.fixedDeltaTime / sinkTime));
-            bool moving = Mathf.Abs(_k - before) > 1e-5f;
+            _progress = Mathf.Clamp01(_progress + (Held ? Time.fixedDeltaTime / riseTime : -Time.fixedDeltaTime / sinkTime));
+            bool moving = Mathf.Abs(_progress - before) > 1e-5f;
             if (moving && !_wasMoving && Held) Fx.Play(_sfxRise, plateCenter);
             _wasMoving = moving;
 
             if (plate != null)
                 plate.localPosition = new Vector3(plate.localPosition.x, _plateY - (Held ? 0.1f : 0f), plate.localPosition.z);
 
-            // Pillars move only while _k is changing, and also in the first frames so their
+            // Pillars move only while _progress is changing, and also in the first frames so their
             // starting positions get set.
             if (!moving && Time.frameCount > 5) return;
             ApplyOffset();
@@ -86,7 +86,7 @@ namespace SkyfallIsles
                 // With 3 pillars, pillar 0 is fully raised at k ≈ 0.74, while the last starts at k
                 // ≈ 0.26 and finishes at k = 1. Max(1, …) keeps a single pillar from dividing by
                 // zero.
-                float tAct = Mathf.Clamp01(_k * 1.35f - i * 0.35f / Mathf.Max(1, pillars.Count - 1));
+                float tAct = Mathf.Clamp01(_progress * 1.35f - i * 0.35f / Mathf.Max(1, pillars.Count - 1));
                 float e = Mathf.SmoothStep(0f, 1f, tAct);
                 // At k = 0 a pillar sits heights[i] + 0.4 below its base.
                 float y = Mathf.Lerp(-0.4f, heights[i], e);

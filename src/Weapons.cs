@@ -103,9 +103,9 @@ namespace SkyfallIsles
             if (_swords.Count > seen)
             {
                 // 走完的会掉线，把字典里空掉的清掉
-                var dead = new List<Character>();
-                foreach (var kv in _swords) if (kv.Key == null || !Character.AllCharacters.Contains(kv.Key)) dead.Add(kv.Key);
-                foreach (var c in dead) { if (_swords[c] != null) Destroy(_swords[c].gameObject); _swords.Remove(c); }
+                var stale = new List<Character>();
+                foreach (var kv in _swords) if (kv.Key == null || !Character.AllCharacters.Contains(kv.Key)) stale.Add(kv.Key);
+                foreach (var c in stale) { if (_swords[c] != null) Destroy(_swords[c].gameObject); _swords.Remove(c); }
             }
 
             LocalInput();
