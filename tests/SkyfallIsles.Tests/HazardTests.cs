@@ -152,7 +152,7 @@ namespace SkyfallIsles.Tests
         public HazardTests(HazardWorld w) : base(w) { }
 
         [Fact]
-        public void J16_RottenChainShakesSnapsDropsTheClimberAndRespawns()
+        public void RottenChainShakesSnapsDropsTheClimberAndRespawns()
         {
             var jv = All<JungleVine>().Where(v => P.vines[(int)v.photonView.InstantiationData[1]].rot)
                                       .OrderBy(v => P.vines[(int)v.photonView.InstantiationData[1]].rotTime).First();
@@ -184,7 +184,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J20_TouchedShakyRockShakesFallsVanishesAndRegrows()
+        public void TouchedShakyRockShakesFallsVanishesAndRegrows()
         {
             var rock = B.Shaky.Values.First(r => r.col.enabled && r.visual.gameObject.activeSelf && r.visual.localPosition == Vector3.zero);
             var home = rock.transform.position;
@@ -214,7 +214,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J22_SteppedBridgeCreaksCollapsesPlankByPlankAndComesBack()
+        public void SteppedBridgeCreaksCollapsesPlankByPlankAndComesBack()
         {
             var bridge = B.Bridges.Values.First();
             bridge.breakChance = 1f;
@@ -244,7 +244,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J23_GroundedCharacterOnSpikePlateIsStabbedAndPushedUpThenCooldown()
+        public void GroundedCharacterOnSpikePlateIsStabbedAndPushedUpThenCooldown()
         {
             var trap = B.Spikes.Values.First();
             Action stand = () => Put(trap.transform.position + new Vector3(0.6f, 1f, 0f));
@@ -266,7 +266,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J24_ThornsPrickCactiStickFungusPoisonsOnClimbAndTouchSporesAddSpores()
+        public void ThornsPrickCactiStickFungusPoisonsOnClimbAndTouchSporesAddSpores()
         {
             var torso = C.GetBodypart(BodypartType.Torso);
             var thorns = All<ThornBush>().First();
@@ -300,7 +300,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J25_SlipperyCliffCostsMoreStaminaClimbsSlowerAndKeepsSlippy()
+        public void SlipperyCliffCostsMoreStaminaClimbsSlowerAndKeepsSlippy()
         {
             var isle = B.Islands.Values.First(i => i.spec.slippery && !i.spec.shaky);
             var cliff = isle.GetComponent<ClimbModifierSurface>();
@@ -315,7 +315,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J17_GustWarnsThenPushesTheOpenButNotTheShelteredCharacter()
+        public void GustWarnsThenPushesTheOpenButNotTheShelteredCharacter()
         {
             var isle = P.islands.First(x => x.theme == Theme.Wind);
             double t = Net;
@@ -348,7 +348,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J17_WindIslandBlowsItsCrossWindOnItsOwnCycle()
+        public void WindIslandBlowsItsCrossWindOnItsOwnCycle()
         {
             var isle = P.islands.First(x => x.theme == Theme.Wind);
             Put(isle.top + Vector3.up * 15f);
@@ -383,7 +383,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J18_FeatherSectionLightensTheLocalCharacterOnlyInsideIt()
+        public void FeatherSectionLightensTheLocalCharacterOnlyInsideIt()
         {
             var isle = P.islands.First(x => x.theme == Theme.Feather);
             var move = C.refs.movement;
@@ -402,7 +402,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J19_FallIntoTheSeaInjuresWarpsToThePreviousMainIslandAndShowsTheRescueText()
+        public void FallIntoTheSeaInjuresWarpsToThePreviousMainIslandAndShowsTheRescueText()
         {
             WaitRescueGuard();
             var throne = P.Get(P.route[P.route.Count - 1]);
@@ -428,7 +428,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J21_DriftingIslandMovesWithTheSharedClockTheSameForEveryClient()
+        public void DriftingIslandMovesWithTheSharedClockTheSameForEveryClient()
         {
             var drift = All<DriftIsland>().First(d => d.amp > 0.5f);
             double t = Net + 1.0;
@@ -449,7 +449,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_SpiderDropsOnAClimberBelowAndBites()
+        public void SpiderDropsOnAClimberBelowAndBites()
         {
             var spider = B.Spiders.Values.First();
             var lurk = spider.body.position;
@@ -468,7 +468,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_BounceMushroomLaunchesAlongItsTiltWithoutHarm()
+        public void BounceMushroomLaunchesAlongItsTiltWithoutHarm()
         {
             var cap = All<CollisionModifier>().First(m => m.name == "BounceCollider");
             Put(cap.transform.position + Vector3.up);
@@ -482,7 +482,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_SteamVentPuffsTheCharacterStandingOnItUp()
+        public void SteamVentPuffsTheCharacterStandingOnItUp()
         {
             var vent = B.Vents.First(v => !v.launcher);
             Action stand = () => Put(vent.transform.position + Vector3.up);
@@ -494,7 +494,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_LaunchVentFlingsTheCharacterToTheNextIsland()
+        public void LaunchVentFlingsTheCharacterToTheNextIsland()
         {
             var vent = B.Vents.First(v => v.launcher);
             // The torso is a free body in flight; until then the player stands still on the vent.
@@ -510,7 +510,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_FireJetBurnsOnlyWhileItIsOn()
+        public void FireJetBurnsOnlyWhileItIsOn()
         {
             var jet = B.Fires[B.Fires.Count - 1];
             Action stand = () => Put(jet.transform.position + new Vector3(0.5f, 1f, 0f));
@@ -535,7 +535,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_TemplePlateRaisesThePillarsAndTheySinkAfter()
+        public void TemplePlateRaisesThePillarsAndTheySinkAfter()
         {
             var temple = B.Temples.Values.First();
             var pillar = temple.pillars[0];
@@ -558,7 +558,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_HintNamesTheNearbyMechanism()
+        public void HintNamesTheNearbyMechanism()
         {
             var temple = B.Temples.Values.First();
             Put(temple.plateCenter + new Vector3(4f, 1f, 0f));
@@ -711,7 +711,7 @@ namespace SkyfallIsles.Tests
         public VanillaFallTests(VanillaFallWorld w) : base(w) { }
 
         [Fact]
-        public void J19_VanillaFallRespawnLeavesTheFallToTheGame()
+        public void VanillaFallRespawnLeavesTheFallToTheGame()
         {
             C.data.isGrounded = false;
             Put(new Vector3(60f, P.seaY - 2f, 100f));
@@ -722,7 +722,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J26_TornadoPadSpinsUpThenSteersToTheHigherIsland()
+        public void TornadoPadSpinsUpThenSteersToTheHigherIsland()
         {
             var pad = B.Pads.First();
             Torso.isKinematic = false;

@@ -70,7 +70,7 @@ namespace SkyfallIsles.Tests
     public class LightAndToolsTests : FreshLaunch
     {
         [Fact]
-        public void J27_LightPatchRaisesVoxelsNearIslandsAndUploadsTheChangedLayersEightSecondsLater()
+        public void LightPatchRaisesVoxelsNearIslandsAndUploadsTheChangedLayersEightSecondsLater()
         {
             var r = Run.Start(config: SafeLight);
             r.For(0.5f);
@@ -116,7 +116,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J28_SafeLightLoadDecodesOnTheCpuAndFillsTheRenderTextureLayerByLayer()
+        public void SafeLightLoadDecodesOnTheCpuAndFillsTheRenderTextureLayerByLayer()
         {
             var r = Run.Start(config: SafeLight);
             EngineLoop.Step();
@@ -140,7 +140,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J29_AFlagLeftByAnEarlierBuildRunsTheStartInSafeModeAndTheBuildsFlagGoes40sAfter()
+        public void AFlagLeftByAnEarlierBuildRunsTheStartInSafeModeAndTheBuildsFlagGoes40sAfter()
         {
             string root = Path.Combine(Path.GetTempPath(), "skyfall-" + Guid.NewGuid().ToString("N"));
             string flag = Path.Combine(root, "BepInEx", "cache", "skyfallisles_building.flag");
@@ -171,7 +171,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J30_ANewerVersionInTheStoreGivesTheMenuBoxWhoseButtonsOpenThePageAndDismiss()
+        public void ANewerVersionInTheStoreGivesTheMenuBoxWhoseButtonsOpenThePageAndDismiss()
         {
             using var store = new PackageStore(Updater.Team, Updater.Package, "0.1.48", "0.1.49", "0.1.50");
             Serve(store);
@@ -203,7 +203,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J31_F8LogsTheRaysHitsAndTheModelsNearTheAimAndSaysSoFor2point5s()
+        public void F8LogsTheRaysHitsAndTheModelsNearTheAimAndSaysSoFor2point5s()
         {
             var r = Run.Start();
             Until(r, "✓ 第一关已替换成浮空群岛");
@@ -229,7 +229,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J32_DebugHudShowsSeedNodeHeightGustsVinesAndTheClimbMeterMeasuresAFullStamina()
+        public void DebugHudShowsSeedNodeHeightGustsVinesAndTheClimbMeterMeasuresAFullStamina()
         {
             var r = Run.Start(config: "[Debug]\nShowDebugHud = true\n");
             Until(r, "✓ 第一关已替换成浮空群岛");

@@ -8,7 +8,7 @@ namespace SkyfallIsles.Tests
     public class LoadTests
     {
         [Fact]
-        public void J1_PluginLoadsBindsConfigPatchesAndKeepsItsObject()
+        public void PluginLoadsBindsConfigPatchesAndKeepsItsObject()
         {
             var r = Run.Start();
             foreach (var m in new[] { "MapHandler.InitializeMap", "CharacterBalloons.FixedUpdate", "Spawner.SpawnItems", "SingleItemSpawner.TrySpawnItems", "CompressableLightMap.Decompress", "LightVolume.LoadLightMapData" })

@@ -98,7 +98,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J3_MasterPublishesItsLevelAndAGuestWithOtherSettingsBuildsTheSamePlan()
+        public void MasterPublishesItsLevelAndAGuestWithOtherSettingsBuildsTheSamePlan()
         {
             var p = _m.Props;
             Assert.Equal(NetSync.ThisVersion, p[NetSync.KeyVersion]);
@@ -128,7 +128,7 @@ namespace SkyfallIsles.Tests
         [InlineData("nothing", "25 秒内没收到房主的地图信息（房主版本: 没装 mod）")]
         [InlineData("off", "房主关闭了 mod，本局保持原版")]
         [InlineData("version", "房主版本 0.1.40 和我 0.1.49 不同")]
-        public void J3_GuestStaysVanilla(string host, string line)
+        public void GuestStaysVanilla(string host, string line)
         {
             var g = Run.Start(l =>
             {
@@ -148,7 +148,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J4_HudWarnsOfPlayersWithoutThePluginOrOnAnotherVersion()
+        public void HudWarnsOfPlayersWithoutThePluginOrOnAnotherVersion()
         {
             var bob = new Player(2, "Bob");
             var eve = new Player(3, "Eve");
@@ -163,7 +163,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J5_TrapTouchesGoOutAsEventsAndComeBackThroughOnEvent()
+        public void TrapTouchesGoOutAsEventsAndComeBackThroughOnEvent()
         {
             var r = Run.Start(l => PhotonHost.JoinRoom("Isles", true, new Player(2, "Bob")), MasterRoom.Config);
             Until(r, "✓ 第一关已替换成浮空群岛", 30f);
@@ -188,7 +188,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J13_MasterSpawnsVinesRopesSuppliesAndHivesAsRoomObjects()
+        public void MasterSpawnsVinesRopesSuppliesAndHivesAsRoomObjects()
         {
             Assert.NotEmpty(_m.PlanVines);
             Assert.Equal(_m.PlanVines.Select(v => v.id).OrderBy(i => i), _m.Vines.Select(v => v.id).OrderBy(i => i));
@@ -212,7 +212,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J14_ExtraFoodOnStepAndTreasureIslandsAndFloatingItemsCleared()
+        public void ExtraFoodOnStepAndTreasureIslandsAndFloatingItemsCleared()
         {
             Assert.Equal(8, _m.Food.Count);
             foreach (var f in _m.Food)

@@ -40,7 +40,7 @@ namespace SkyfallIsles.Tests
         static List<Vector3> Tops() => World.Instance.plan.islands.Select(s => s.top).ToList();
 
         [Fact]
-        public void J2_MapInitReplacesTheFirstLevelWithEveryPlannedIsland()
+        public void MapInitReplacesTheFirstLevelWithEveryPlannedIsland()
         {
             var r = _f.R;
             foreach (string step in new[] { "出生点地面 Y", "复制原版海滩地形", "地图边界墙", "海平面 Y", "岩石材质", "主路线: 海滩", "建造完成: 岛", "✓ 第一关已替换成浮空群岛" })
@@ -51,7 +51,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J6_SuppliesStandOnIslandTopsAndExtraLuggageIsCloned()
+        public void SuppliesStandOnIslandTopsAndExtraLuggageIsCloned()
         {
             var movers = Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None).Cast<Component>()
                 .Concat(Object.FindObjectsByType<BerryBush>(FindObjectsSortMode.None))
@@ -63,7 +63,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J7_VanillaSegmentHiddenAndSpawningHeldUntilBuilt()
+        public void VanillaSegmentHiddenAndSpawningHeldUntilBuilt()
         {
             Assert.False(_f.HeldAtStart);
             Assert.True(MapHandler.Instance.hasFinishedStartRoutine);
@@ -74,7 +74,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J7_SpawnFilterDropsFloatingSpotsWhenTheGameSpawns()
+        public void SpawnFilterDropsFloatingSpotsWhenTheGameSpawns()
         {
             var go = new GameObject("LateSpawner");
             go.transform.SetParent(_f.R.Level.segment0.transform, false);
@@ -92,7 +92,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J8_DecorIsClearedAroundCampfireAndLuggage()
+        public void DecorIsClearedAroundCampfireAndLuggage()
         {
             Assert.Matches("营火/宝石/箱子周围清掉装饰 [1-9]", string.Join("\n", _f.R.Lines));
             foreach (var lug in Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None))
@@ -104,7 +104,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J9_StairsLeadFromTheThroneToTheNextSegment()
+        public void StairsLeadFromTheThroneToTheNextSegment()
         {
             Assert.True(_f.R.Has("通往第二关的路: 从王座岛边"));
             var trail = GameObject.Find("SKI_TrailToNext").transform;
@@ -113,7 +113,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J10_APlayerUnderTheBeachIsWarpedOnTop()
+        public void APlayerUnderTheBeachIsWarpedOnTop()
         {
             var ch = _f.R.Level.local;
             var spawn = World.Instance.info.spawnCenter;
@@ -133,7 +133,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J11_SceneryIsStagedThenShownWithCloudsAndSeabed()
+        public void SceneryIsStagedThenShownWithCloudsAndSeabed()
         {
             Assert.NotNull(BuiltLevel.Root.Find("SKI_Seabed"));
             var giants = BuiltLevel.Root.Cast<Transform>().Where(t => t.name.StartsWith("SKI_Giant") || t.name.StartsWith("SKI_BigTower") || t.name.StartsWith("SKI_BigArch")).ToList();
@@ -146,7 +146,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J33_LogsDumpProbesAndTheConflictBanner()
+        public void LogsDumpProbesAndTheConflictBanner()
         {
             var r = _f.R;
             Assert.True(r.Has("·详细]"));
@@ -163,7 +163,7 @@ namespace SkyfallIsles.Tests
         static List<Vector3> Tops() => World.Instance.plan.islands.Select(s => s.top).ToList();
 
         [Fact]
-        public void J2_TheSameSeedGivesTheSameIslandsOnTheNextStart()
+        public void TheSameSeedGivesTheSameIslandsOnTheNextStart()
         {
             Run.Start(config: BuiltLevel.Seed77).For(2f);
             var tops = Tops();
@@ -175,7 +175,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J2_EnabledOffKeepsTheVanillaLevel()
+        public void EnabledOffKeepsTheVanillaLevel()
         {
             var r = Run.Start(config: "[General]\nEnabled = false\n").For(2f);
             Assert.True(r.Has("配置里关掉了 mod（Enabled=false），本局保持原版"));
@@ -184,7 +184,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J2_AFirstLevelWithoutACampfireStaysVanilla()
+        public void AFirstLevelWithoutACampfireStaysVanilla()
         {
             var r = Run.Start(l => Object.DestroyImmediate(l.campRoot.GetComponentInChildren<Campfire>())).For(2f);
             Assert.True(r.Has("营火根节点下找不到 Campfire 组件，放弃"));
@@ -207,7 +207,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J12_FarIslandsHideTwentySecondsAfterEveryoneReachesSegmentTwo()
+        public void FarIslandsHideTwentySecondsAfterEveryoneReachesSegmentTwo()
         {
             var r = Run.Start().For(2f);
             var throne = World.Instance.plan.Get(World.Instance.plan.route[^1]);
@@ -221,7 +221,7 @@ namespace SkyfallIsles.Tests
         }
 
         [Fact]
-        public void J15_WithoutAVinePrefabEveryVineBecomesAStoneBeam()
+        public void WithoutAVinePrefabEveryVineBecomesAStoneBeam()
         {
             var r = Run.Start(l => Object.DestroyImmediate(l.prefabs["VineShooter"])).For(2f);
             Assert.True(r.Has("找不到可联机生成的藤蔓预制体，所有藤蔓改成可攀爬的石梁"));
